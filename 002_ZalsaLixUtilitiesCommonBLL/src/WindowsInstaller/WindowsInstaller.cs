@@ -1,0 +1,44 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+
+namespace WindowsInstaller
+{
+	/// <summary>
+	/// Late-bound COM view of the Windows Installer automation object, declared with only the
+	/// members this code calls.
+	/// </summary>
+	[ComImport]
+	[Guid("000C1090-0000-0000-C000-000000000046")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[TypeIdentifier]
+	public interface Installer
+	{
+		/// <summary>
+		/// DispId 4 is the dispatch ID that OpenDatabase uses on the Installer interface.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+		[DispId(4)]
+		[return: MarshalAs(UnmanagedType.Interface)]
+		Database OpenDatabase([In][MarshalAs(UnmanagedType.BStr)] string DatabasePath, [In][MarshalAs(UnmanagedType.Struct)] object OpenMode);
+	}
+
+	/// <summary>
+	/// Installer database handle, exposing only OpenView.
+	/// </summary>
+	[ComImport]
+	[Guid("000C109D-0000-0000-C000-000000000046")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[TypeIdentifier]
+	public interface Database
+	{
+		/// <summary>
+		/// Opens a query view over the package tables using the given SQL text.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+		[DispId(3)]
+		[return: MarshalAs(UnmanagedType.Interface)]
+		View OpenView([In][MarshalAs(UnmanagedType.BStr)] string Sql);
+	}
+}

@@ -1,0 +1,11 @@
+namespace ZalsaLix.Utilities.Common.Properties
+{
+    /// <summary>
+    /// Version and revision shown by the tool.
+    /// </summary>
+    public static class Constants
+    {
+        public static string Version { get { return "8.0.0.1648"; } }
+        public static string RevisionDate { get { return "January 04, 2020"; } }
+    }
+}
