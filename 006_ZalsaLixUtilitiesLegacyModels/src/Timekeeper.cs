@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using ZalsaLix.Utilities.Common;
+using ZalsaLix.Utilities.Common.BLL;
 
 namespace ZalsaLix.Utilities.Legacy.Models
 {

@@ -32,7 +32,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Interfaces
 
 		int ReadAsInt(string path, string valueName, int defaultValue = 0);
 
-		void Write(string path, string valueName, object newValue, RegistryValueKind regType);
+		void Write(string path, string valueName, object newValue, RegistryValueKind regType = RegistryValueKind.String);
 
 		bool DeleteValue(string path, string valueName);
 

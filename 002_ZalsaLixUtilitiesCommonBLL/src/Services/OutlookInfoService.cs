@@ -179,7 +179,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             try
             {
                 // 64-bit OS, 64-bit app path.
-                var rawPath = _registry.ReadAsString(regKey, "Path", logWarnings:false);
+                var rawPath = _registry.ReadAsString(regKey, "Path", suppressLogging: true);
                 // A null result means the value is absent. Any exception from the registry service
                 // is not treated as absent; it goes to the catch and surfaces as
                 // ValueNotFoundException.
@@ -187,7 +187,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 {
                     // Fall back to 32-bit OS, 32-bit app path.
                     regKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE";
-                    rawPath = _registry.ReadAsString(regKey, "Path", logWarnings:false);
+                    rawPath = _registry.ReadAsString(regKey, "Path", suppressLogging: true);
                 }
 
                 if (rawPath != null)
@@ -321,7 +321,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 // service's BaseKey, so they can be passed straight back to ReadAsString.
                 return uninstallers.Where(
                             k => addinDisplayNames.Contains(
-                                _registry.ReadAsString(uninstallPath + "\\" + k, "DisplayName", logWarnings:true))
+                                _registry.ReadAsString(uninstallPath + "\\" + k, "DisplayName", suppressLogging: false))
                         ).Select(k =>uninstallPath + "\\" + k)
                         .ToList();
             }
@@ -658,7 +658,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 // it then throws, and the catch below rewraps that as a ValueNotFoundException.
                 foreach (var install in addinInstalls)
                 {
-                    var version = _registry.ReadAsString(install, "DisplayVersion", logWarnings:false);
+                    var version = _registry.ReadAsString(install, "DisplayVersion", suppressLogging: true);
                     if (!string.IsNullOrWhiteSpace(version))
                     {
                         // The ".WS" suffix is stripped so the rest can parse; for example,

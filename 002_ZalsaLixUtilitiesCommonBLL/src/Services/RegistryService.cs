@@ -432,7 +432,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         /// <param name="valueName">name of the value entry</param>
         /// <param name="newValue">the new value (converted using ToString())</param>
         /// <param name="regType">registry type to write</param>
-        public void Write(string path, string valueName, object newValue, RegistryValueKind regType)
+        public void Write(string path, string valueName, object newValue, RegistryValueKind regType = RegistryValueKind.String)
         {
             // The new value is logged in plain text at trace level.
             _log.Write("Registry Write: " + BaseKey.Name + "\\" + path + "->" + valueName + ": " + newValue?.ToString(), LogLevel.Trace);

@@ -41,4 +41,49 @@ namespace WindowsInstaller
 		[return: MarshalAs(UnmanagedType.Interface)]
 		View OpenView([In][MarshalAs(UnmanagedType.BStr)] string Sql);
 	}
+	/// <summary>
+	/// Query view over an installer database, exposing only Execute, Fetch and Close.
+	/// </summary>
+	[ComImport]
+	[Guid("000C109C-0000-0000-C000-000000000046")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[TypeIdentifier]
+	public interface View
+	{
+		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+		[DispId(1)]
+		void Execute([In][MarshalAs(UnmanagedType.Interface)] Record Params = null);
+
+		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+		[DispId(2)]
+		[return: MarshalAs(UnmanagedType.Interface)]
+		Record Fetch();
+
+		[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+		[DispId(4)]
+		void Close();
+	}
+
+	/// <summary>
+	/// One row fetched from a view, exposing only its string fields.
+	/// </summary>
+	[ComImport]
+	[Guid("000C1093-0000-0000-C000-000000000046")]
+	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+	[TypeIdentifier]
+	public interface Record
+	{
+		/// <summary>
+		/// The text of the given field, numbered from 1.
+		/// </summary>
+		[DispId(1)]
+		[IndexerName("StringData")]
+		string this[int Field]
+		{
+			[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall)]
+			[DispId(1)]
+			[return: MarshalAs(UnmanagedType.BStr)]
+			get;
+		}
+	}
 }

@@ -7,6 +7,7 @@ using System.Data.Common;
 using System.IO;
 using System.IO.Abstractions;
 using ZalsaLix.Utilities.Legacy.Models;
+using ZalsaLix.Utilities.Common.Extensions;
 using ZalsaLix.Utilities.Common.Interfaces;
 using ZalsaLix.Utilities.Common.BLL;
 using ZalsaLix.Utilities.Common.BLL.Interfaces;
