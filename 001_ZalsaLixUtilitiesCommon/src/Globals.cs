@@ -1,3 +1,7 @@
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+
 namespace ZalsaLix.Utilities.Common
 {
     /// <summary>
@@ -5,7 +9,11 @@ namespace ZalsaLix.Utilities.Common
     /// </summary>
     public static class Globals
     {
-        public static string AppShortName { get; } = "ZalsaLixUtilities";
+        /// <summary>
+        /// The running program's file name without its extension; the database lists this
+        /// program's connections under it, with ".exe".
+        /// </summary>
+        public static string AppShortName { get; } = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly()?.Location ?? Process.GetCurrentProcess().MainModule.FileName);
 
         public static string AppTitle { get; } = "ZalsaLix Utilities";
 

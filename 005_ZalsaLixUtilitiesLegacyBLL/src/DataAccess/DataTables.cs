@@ -55,11 +55,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
         /// </summary>
         public void ClearAll()
         {
-            // Xref is not reset here. It keeps its last value across a clear.
             Names = null;
             Matters = null;
             LawCodes = null;
             LawUsers = null;
+            Xref = null;
             ChartOfAccounts = null;
         }
 

@@ -493,9 +493,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                         var showMsgBoxEvent = new ShowMsgBoxEventArgs("Records cannot be merged because this would result in unique indexes including non-unique values (ADS error 7057).\r\n\r\nThe merge can be re-attempted with values in autoinc columns (e.g. PK) being reassigned, but this means they will not match their values in the table they are coming from.\r\n\r\nWould you like to proceed while reassigning autoinc column values?", "Reassign Autoinc Columns?", MessageIcon.Warning, MessageButtons.YesNo);
                         _events.GetEvent<ShowMsgBox>().Publish(showMsgBoxEvent);
                         
-                        // Only a dismissed dialog (no answer) restores the backup and cancels. Any
-                        // answer, Yes or No, goes on to retry with autoinc values reassigned.
-                        if (!showMsgBoxEvent.Answer.HasValue)
+                        // Only Yes goes on to retry with autoinc values reassigned. No, or a
+                        // dismissed dialog, restores the backup and cancels.
+                        if (showMsgBoxEvent.Answer != true)
                         {
                             _log.Write("Merge was cancelled by the user.", LogLevel.Backup);
                             RestoreBackup(currentFileName);
