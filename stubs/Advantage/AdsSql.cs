@@ -31,11 +31,21 @@ namespace Advantage.Data.Provider
         public string Text { get; set; }
 
         /// <summary>
-        /// The name inside [..] or "..", or the word itself.
+        /// The text inside [..], ".." or '..', or the word itself.
         /// </summary>
-        public string Name => Kind == TokenKind.Bracket || Kind == TokenKind.Quoted
-            ? Text.Substring(1, Text.Length - 2).Replace(Kind == TokenKind.Bracket ? "]]" : "\"\"", Kind == TokenKind.Bracket ? "]" : "\"")
-            : Text;
+        public string Name
+        {
+            get
+            {
+                switch (Kind)
+                {
+                    case TokenKind.Bracket: return Text.Substring(1, Text.Length - 2).Replace("]]", "]");
+                    case TokenKind.Quoted: return Text.Substring(1, Text.Length - 2).Replace("\"\"", "\"");
+                    case TokenKind.String: return Text.Substring(1, Text.Length - 2).Replace("''", "'");
+                    default: return Text;
+                }
+            }
+        }
 
         public bool Is(string word) => Kind == TokenKind.Word && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
 

@@ -662,6 +662,10 @@ namespace Advantage.Data.Provider
                                 try
                                 {
                                     values[i] = reader.GetValue(i);
+                                    if (TrimTrailingSpaces && values[i] is string text)
+                                    {
+                                        values[i] = text.TrimEnd(' ');
+                                    }
                                 }
                                 catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
                                 {
@@ -740,7 +744,7 @@ namespace Advantage.Data.Provider
                 var type = AdsSql.JoinTight(definition.Skip(1));
                 var column = definition[0].Name;
                 if (type.StartsWith("autoinc", StringComparison.OrdinalIgnoreCase)) autoinc.Add(column);
-                columns.Add(AdsSql.Quote(column) + " " + type + (type.StartsWith("cichar", StringComparison.OrdinalIgnoreCase) ? " COLLATE NOCASE" : ""));
+                columns.Add(AdsSql.Quote(column) + " " + type + Collation(type));
             }
 
             using (var connection = AdsTableFile.Open(file))
@@ -759,6 +763,17 @@ namespace Advantage.Data.Provider
             {
                 AddToDictionary(tableName, file);
             }
+        }
+
+        /// <summary>
+        /// char fields are padded, so trailing spaces do not count in comparisons; cichar fields
+        /// also ignore case.
+        /// </summary>
+        private static string Collation(string type)
+        {
+            if (type.StartsWith("cichar", StringComparison.OrdinalIgnoreCase)) return " COLLATE NOCASE";
+            if (type.StartsWith("char", StringComparison.OrdinalIgnoreCase)) return " COLLATE RTRIM";
+            return "";
         }
 
         private void CreateIndex(List<Token> tokens)
@@ -819,7 +834,7 @@ namespace Advantage.Data.Provider
                 var next = tokens.FindIndex(at + 1, t => t.Is("ADD"));
                 var end = next < 0 ? tokens.Count : next;
                 var type = AdsSql.JoinTight(tokens.GetRange(at + 2, end - at - 2));
-                RunSqlite("ALTER TABLE " + table + " ADD COLUMN " + AdsSql.Quote(tokens[at + 1].Name) + " " + type, new AdsResult(), false);
+                RunSqlite("ALTER TABLE " + table + " ADD COLUMN " + AdsSql.Quote(tokens[at + 1].Name) + " " + type + Collation(type), new AdsResult(), false);
                 at = end;
             }
         }

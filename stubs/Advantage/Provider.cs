@@ -92,6 +92,7 @@ namespace Advantage.Data.Provider
                 UserId = Get("User ID");
                 Password = Get("Password");
                 ServerTypes = Get("ServerType") ?? "REMOTE";
+                TrimTrailingSpaces = string.Equals(Get("TrimTrailingSpaces"), "TRUE", StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -120,6 +121,11 @@ namespace Advantage.Data.Provider
         private string Password { get; set; }
 
         private string ServerTypes { get; set; }
+
+        /// <summary>
+        /// Whether text is read without the trailing spaces that pad char fields.
+        /// </summary>
+        private bool TrimTrailingSpaces { get; set; }
 
         public override void Open()
         {
