@@ -211,7 +211,8 @@ namespace Advantage.Data.Provider
 
         /// <summary>
         /// Rewrites one ordinary statement (SELECT, INSERT, UPDATE, DELETE) for SQLite. Table names
-        /// in table positions go through resolveTable; other bracketed names become quoted ones.
+        /// in table positions go through resolveTable; other bracketed names stay, as SQLite reads
+        /// them as names too (a double-quoted name it does not know would be taken as text).
         /// </summary>
         public static string Rewrite(List<Token> statement, Func<Token, string> resolveTable)
         {
@@ -255,10 +256,6 @@ namespace Advantage.Data.Provider
                 else if (tablePosition)
                 {
                     output.Add(resolveTable(token));
-                }
-                else if (token.Kind == TokenKind.Bracket)
-                {
-                    output.Add(Quote(token.Name));
                 }
                 else if (token.IsSymbol("+") && IsConcatenation(tokens, i))
                 {
