@@ -260,12 +260,18 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
         /// <summary>
         /// Copies the table, with its memo, into the data path's ALROTemp folder, where a restore
-        /// reads it back.
+        /// reads it back. A backup already there is kept unless alwaysOverwrite is set.
         /// </summary>
         public void SaveBackup(string tablePath, bool promptFailure = true, bool alwaysOverwrite = false)
         {
             var tableName = Path.GetFileNameWithoutExtension(tablePath);
             var backupFolder = _lawInfo.DataPath + "\\ALROTemp";
+
+            if (!alwaysOverwrite && _fileSystem.File.Exists(backupFolder + "\\" + tableName + ".adt"))
+            {
+                _log.Write("A backup of " + tableName + " already exists in " + backupFolder + " and is kept.", LogLevel.Backup);
+                return;
+            }
 
             try
             {
