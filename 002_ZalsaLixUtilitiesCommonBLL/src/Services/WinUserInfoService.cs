@@ -415,6 +415,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 				catch (Exception ex)
 				{
 					_log.WriteException("An error occurred unloading user profile for user: " + user.DomainAndUser + " (" + user.SID + "). This typically occurs if the user is currently logged in.", ex);
+					unloadedFailed.Add(user.Username);
 				}
 			}
 
