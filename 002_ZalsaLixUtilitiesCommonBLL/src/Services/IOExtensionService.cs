@@ -35,9 +35,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         {
             using (var reader = new BinaryReader(_fileSystem.File.OpenRead(path)))
             {
+                var isExecutable = reader.ReadUInt16() == 0x5A4D;
                 reader.BaseStream.Seek(0x3C, SeekOrigin.Begin);
-                reader.BaseStream.Seek(reader.ReadInt32(), SeekOrigin.Begin);
-                if (reader.ReadUInt32() != 0x00004550)
+                var header = reader.ReadInt32();
+                if (!isExecutable || header < 0 || header > reader.BaseStream.Length - 6 ||
+                    reader.BaseStream.Seek(header, SeekOrigin.Begin) < 0 || reader.ReadUInt32() != 0x00004550)
                 {
                     throw new BadImageFormatException("Not a PE file: " + path);
                 }
@@ -104,7 +106,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             return _fileSystem.Directory.Exists(directory);
         }
 
-        public bool FileExists(string path)
+        public virtual bool FileExists(string path)
         {
             return _fileSystem.File.Exists(path);
         }
@@ -156,6 +158,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 
         public bool IsPathMappedViaIPAddress(string path)
         {
+            path = GetUNCPath(path);
             var host = path.StartsWith(@"\\") ? path.Substring(2).Split('\\')[0] : path;
             return IPAddress.TryParse(host, out _);
         }

@@ -180,11 +180,12 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 return true;
             }
             // Some methods close Subkey without setting it to null, so a closed key can still be
-            // referenced here. Reading its Name is how this method detects that state.
+            // referenced here. Reading it detects that state: a closed key throws
+            // ObjectDisposedException (Mono still answers Name, but not SubKeyCount).
             try
             {
                 //...as if it the subkey is null, then the subkey has been disposed by the framework.
-                return Subkey.Name == null;
+                return Subkey.Name == null || Subkey.SubKeyCount < 0;
             }
             catch (ObjectDisposedException)
             {
