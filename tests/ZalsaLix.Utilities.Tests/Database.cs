@@ -52,6 +52,18 @@ namespace ZalsaLix.Utilities.Tests
             TableComparison = new TableComparisonService(Log, TableInfo);
         }
 
+        /// <summary>
+        /// Installs a stand-in lawwin.exe of a supported version and validates the programs path,
+        /// which turns data access on.
+        /// </summary>
+        public string InstallPrograms(string version = "23.22a")
+        {
+            var programs = Folder.Path.Replace('/', '\\') + "\\programs";
+            FakeProgram.Build(Folder.File("programs/lawwin.exe"), version);
+            Settings.Default.ProgramsPath = LawInfo.ValidateProgramsPath(programs);
+            return programs;
+        }
+
         public TableRepair NewTableRepair() =>
             new TableRepair(FileSystem, Events, Log, Progress, LawInfo, Connection, Dictionary, TableInfo, TableComparison);
 
@@ -98,6 +110,7 @@ namespace ZalsaLix.Utilities.Tests
             Connection.Disconnect(true);
             Settings.Default.VersionPath = null;
             Settings.Default.DataFolderName = null;
+            Settings.Default.ProgramsPath = null;
             Folder.Dispose();
         }
     }

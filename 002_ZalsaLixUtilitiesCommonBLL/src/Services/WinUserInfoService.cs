@@ -122,8 +122,9 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 			_registry.BaseKey = Microsoft.Win32.Registry.LocalMachine;
 			var profilesPath = @"Software\Microsoft\Windows NT\CurrentVersion\ProfileList";
 			// Keeps only keys of the form S-1-5-21- followed by four numeric groups, such as
-			// S-1-5-21-1-2-3-1001. Well-known SIDs such as S-1-5-18 do not match.
-			var profileKeys = _registry.ReadSubKeyNames(profilesPath).Where(k => Regex.Match(k, @"S-1-5-21-(\d+-?){4}$").Success);
+			// S-1-5-21-1-2-3-1001, in any letter case (Mono's registry lists key names in lower
+			// case). Well-known SIDs such as S-1-5-18 do not match.
+			var profileKeys = _registry.ReadSubKeyNames(profilesPath).Where(k => Regex.Match(k, @"S-1-5-21-(\d+-?){4}$", RegexOptions.IgnoreCase).Success);
 
 			foreach (var keyName in profileKeys)
 			{
