@@ -127,13 +127,14 @@ namespace Advantage.Data.Provider
             using (var connection = Open(file))
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "SELECT Value FROM sqlite_master m JOIN ads_meta ON Key = 'dictionary' WHERE m.name = 'ads_meta'";
+                command.CommandText = "SELECT Value FROM ads_meta WHERE Key = 'dictionary'";
                 try
                 {
                     return command.ExecuteScalar() as string;
                 }
                 catch (SqliteException)
                 {
+                    // A file with no ads_meta table was never bound.
                     return null;
                 }
             }
@@ -1067,8 +1068,8 @@ namespace Advantage.Data.Provider
 
         private void AddToDictionary(string name, string file)
         {
-            Scalar("INSERT INTO ads_tables (Name, Table_Relative_Path) VALUES (@p0, @p1)", name, RelativePath(file));
             AdsTableFile.SetBinding(file, Path.GetFullPath(DictionaryFile));
+            Scalar("INSERT INTO ads_tables (Name, Table_Relative_Path) VALUES (@p0, @p1)", name, RelativePath(file));
         }
 
         private class ConnectionRow

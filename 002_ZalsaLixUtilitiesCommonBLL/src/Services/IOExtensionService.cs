@@ -35,13 +35,22 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         {
             using (var reader = new BinaryReader(_fileSystem.File.OpenRead(path)))
             {
-                var isExecutable = reader.ReadUInt16() == 0x5A4D;
+                // "MZ", then at 0x3C the offset of the "PE\0\0" header, which the machine type follows.
+                var notExecutable = new BadImageFormatException("Not a PE file: " + path);
+                if (reader.BaseStream.Length < 0x40 || reader.ReadUInt16() != 0x5A4D)
+                {
+                    throw notExecutable;
+                }
                 reader.BaseStream.Seek(0x3C, SeekOrigin.Begin);
                 var header = reader.ReadInt32();
-                if (!isExecutable || header < 0 || header > reader.BaseStream.Length - 6 ||
-                    reader.BaseStream.Seek(header, SeekOrigin.Begin) < 0 || reader.ReadUInt32() != 0x00004550)
+                if (header < 0 || header > reader.BaseStream.Length - 6)
                 {
-                    throw new BadImageFormatException("Not a PE file: " + path);
+                    throw notExecutable;
+                }
+                reader.BaseStream.Seek(header, SeekOrigin.Begin);
+                if (reader.ReadUInt32() != 0x00004550)
+                {
+                    throw notExecutable;
                 }
 
                 switch (reader.ReadUInt16())
