@@ -128,6 +128,11 @@ namespace Advantage.Data.Provider
         public static string Join(IEnumerable<Token> tokens) => string.Concat(tokens.Select(t => t.Text));
 
         /// <summary>
+        /// Joins tokens with spaces between them, for text that is tokenized again.
+        /// </summary>
+        public static string JoinSpaced(IEnumerable<Token> tokens) => string.Join(" ", tokens.Select(t => t.Text));
+
+        /// <summary>
         /// Joins tokens with a space only where two words would otherwise run together.
         /// </summary>
         public static string JoinTight(IEnumerable<Token> tokens)

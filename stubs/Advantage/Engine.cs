@@ -854,7 +854,7 @@ namespace Advantage.Data.Provider
             var sourceAlias = tokens[usingAt + 3].Name;
             var onAt = tokens.FindIndex(t => t.Is("ON"));
             var whenAt = AdsSql.FindTopLevel(tokens, onAt, t => t.Is("WHEN"));
-            var condition = AdsSql.Join(tokens.GetRange(onAt + 1, whenAt - onAt - 1).Select(t => new Token(t.Kind, t.Text + " ")));
+            var condition = AdsSql.JoinSpaced(tokens.GetRange(onAt + 1, whenAt - onAt - 1));
 
             var targetFile = FindTableFile(target.Name) ?? throw new AdsException("The table was not found: " + target.Name, AdsError.FileNotFound);
             var autoinc = AutoIncEnforced
@@ -876,10 +876,9 @@ namespace Advantage.Data.Provider
             else
             {
                 var setAt = tokens.FindIndex(whenAt, t => t.Is("SET"));
-                var setters = AdsSql.SplitCommas(tokens.GetRange(setAt + 1, tokens.Count - setAt - 1))
-                    .Select(s => s[1].IsSymbol(".") ? s.Skip(2).ToList() : s)
+                var setters = UnqualifiedSetters(tokens.GetRange(setAt + 1, tokens.Count - setAt - 1))
                     .Where(s => !autoinc.Contains(s[0].Name, StringComparer.OrdinalIgnoreCase));
-                sql = "UPDATE " + target.Text + " AS " + targetAlias + " SET " + string.Join(", ", setters.Select(s => AdsSql.Join(s.Select(t => new Token(t.Kind, t.Text + " "))))) +
+                sql = "UPDATE " + target.Text + " AS " + targetAlias + " SET " + string.Join(", ", setters.Select(AdsSql.JoinSpaced)) +
                       " FROM " + source.Text + " AS " + sourceAlias + " WHERE " + condition;
             }
             RunGeneral(AdsSql.Significant(AdsSql.Tokenize(sql)), result);
@@ -895,7 +894,7 @@ namespace Advantage.Data.Provider
             var joinAt = AdsSql.FindTopLevel(tokens, fromAt, t => t.Is("JOIN"));
             var onAt = AdsSql.FindTopLevel(tokens, joinAt, t => t.Is("ON"));
             var whereAt = AdsSql.FindTopLevel(tokens, onAt, t => t.Is("WHERE"));
-            string Text(int start, int end) => AdsSql.Join(tokens.GetRange(start, end - start).Select(t => new Token(t.Kind, t.Text + " ")));
+            string Text(int start, int end) => AdsSql.JoinSpaced(tokens.GetRange(start, end - start));
 
             var first = tokens.GetRange(fromAt + 1, joinAt - fromAt - 1).Where(t => !t.Is("INNER") && !t.Is("AS")).ToList();
             var second = tokens.GetRange(joinAt + 1, onAt - joinAt - 1).Where(t => !t.Is("AS")).ToList();
@@ -903,11 +902,20 @@ namespace Advantage.Data.Provider
                 ? (first[0], second[0], second[1].Text)
                 : (second[0], first[0], first[1].Text);
 
-            var setters = AdsSql.SplitCommas(tokens.GetRange(3, fromAt - 3)).Select(s => s[1].IsSymbol(".") ? s.Skip(2).ToList() : s);
+            var setters = UnqualifiedSetters(tokens.GetRange(3, fromAt - 3));
             var condition = "(" + Text(onAt + 1, whereAt < 0 ? tokens.Count : whereAt) + ")" + (whereAt < 0 ? "" : " AND (" + Text(whereAt + 1, tokens.Count) + ")");
-            var sql = "UPDATE " + targetTable.Text + " AS " + alias + " SET " + string.Join(", ", setters.Select(s => AdsSql.Join(s.Select(t => new Token(t.Kind, t.Text + " "))))) +
+            var sql = "UPDATE " + targetTable.Text + " AS " + alias + " SET " + string.Join(", ", setters.Select(AdsSql.JoinSpaced)) +
                       " FROM " + otherTable.Text + " AS " + otherAlias + " WHERE " + condition;
             RunGeneral(AdsSql.Significant(AdsSql.Tokenize(sql)), result);
+        }
+
+        /// <summary>
+        /// The SET list's assignments, with any alias taken off the fields set (x.[c] = ... becomes
+        /// [c] = ...), as SQLite's UPDATE wants them.
+        /// </summary>
+        private static IEnumerable<List<Token>> UnqualifiedSetters(List<Token> setList)
+        {
+            return AdsSql.SplitCommas(setList).Select(s => s[1].IsSymbol(".") ? s.Skip(2).ToList() : s);
         }
 
         /// <summary>
