@@ -44,7 +44,7 @@ namespace ZalsaLix.Utilities.Tests
                 db.Create("law1", "[ID] char(10)", "'OLD'");
                 var replacement = db.Folder.File("replacement");
                 Directory.CreateDirectory(replacement);
-                CreateFreeTable(replacement + "/law1_new", "[ID] char(10)", "'NEW'");
+                CreateFreeTable(replacement + "/law1", "[ID] char(10)", "'NEW'");
                 db.Dictionary.GetTableNames();
 
                 var repair = db.NewTableRepair();
@@ -56,7 +56,8 @@ namespace ZalsaLix.Utilities.Tests
                 repair = db.NewTableRepair();
                 repair.TableToRepair = "law1";
                 repair.ReplaceTable = true;
-                repair.ReplacementTable = replacement + "/law1_new.adt";
+                repair.ReplacementTable = replacement + "/law1.adt";
+                Assert.False(repair.HasErrors);
                 repair.CheckIfTablesMismatched();
                 repair.ExecuteAndDisconnect();
 
@@ -75,7 +76,7 @@ namespace ZalsaLix.Utilities.Tests
                 db.Create("law1", "[ID] char(10)");
                 var replacement = db.Folder.File("other");
                 Directory.CreateDirectory(replacement);
-                CreateFreeTable(replacement + "/law1_old", "[ID] integer");
+                CreateFreeTable(replacement + "/law1", "[ID] integer");
                 db.Dictionary.GetTableNames();
 
                 var repair = db.NewTableRepair();
@@ -84,7 +85,7 @@ namespace ZalsaLix.Utilities.Tests
                 Assert.Throws<FileNotFoundException>(() => repair.Execute());
 
                 repair.TableToRepair = "law1";
-                repair.ReplacementTable = replacement + "/law1_old.adt";
+                repair.ReplacementTable = replacement + "/law1.adt";
                 Assert.Throws<ValidationException>(() => repair.CheckIfTablesMismatched());
             }
         }
@@ -96,12 +97,12 @@ namespace ZalsaLix.Utilities.Tests
                 "'B', NULL, 'Bob', '2020-01-01 10:00:00'");
             db.Sql("CREATE UNIQUE INDEX [PKX] ON [law1] ([PK])");
             Directory.CreateDirectory(db.Folder.File("merge"));
-            CreateFreeTable(db.Folder.File("merge/law1m"), mergeColumns, mergeRows);
+            CreateFreeTable(db.Folder.File("merge/law1"), mergeColumns, mergeRows);
             db.Dictionary.GetTableNames();
 
             var merge = db.NewMergeTables();
             merge.CurrentTable = "law1";
-            merge.MergeTable = db.Folder.File("merge/law1m.adt");
+            merge.MergeTable = db.Folder.File("merge/law1.adt");
             return merge;
         }
 
@@ -174,6 +175,13 @@ namespace ZalsaLix.Utilities.Tests
                     Globals.DefaultResult = true;
                     merge.Execute();
                     Assert.Equal(new[] { "A:1", "B:2", "D:3" }, Rows(db, "SELECT [U_ID], [PK] FROM [law1] ORDER BY [PK]").AsEnumerable().Select(r => $"{r[0]}:{r[1]}"));
+
+                    // A later merge answered No restores the table as it was before that merge.
+                    db.Connection.Connect(true, db.Folder.File("merge"));
+                    db.Connection.ExecuteNonQuery("INSERT INTO [law1] VALUES ('E', 2, 'Eve', '2020-01-01 10:00:00')");
+                    Globals.DefaultResult = false;
+                    Assert.Throws<OperationCanceledException>(() => merge.Execute());
+                    Assert.Equal(new[] { "A", "B", "D" }, Rows(db, "SELECT [U_ID] FROM [law1] ORDER BY [PK]").AsEnumerable().Select(r => r[0]));
                 }
                 finally
                 {

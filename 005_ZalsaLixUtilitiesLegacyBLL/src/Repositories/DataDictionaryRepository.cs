@@ -155,15 +155,15 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
             {
                 GetTableNames();
             }
-            // Exact match on the name as given, or, when the file exists as an .adt, a match on
-            // the name without extension or a parent folder equal to the data path or its
-            // Accounting subfolder under skipDDCheck. The single "|" evaluates both sides, so the
-            // parent-folder test runs whenever the file-and-extension test passes.
+            // Exact match on the name as given, or an existing .adt file in the data path or its
+            // Accounting subfolder (full paths compared) whose name without extension is a
+            // dictionary table, or any such file under skipDDCheck. A same-named copy in another
+            // folder is not the dictionary's table.
             if ((Tables.Any(t => string.Equals(t.Name, table, StringComparison.OrdinalIgnoreCase)) && !filePathRequired)
                 || (_ioExtensions.FileExists(table) && table.EndsWith(".adt", StringComparison.OrdinalIgnoreCase) 
-                && (Tables.Any(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase)) 
-                | (skipDDCheck && (string.Equals(Directory.GetParent(table).ToString(), _lawInfo.DataPath, StringComparison.OrdinalIgnoreCase) 
-                || string.Equals(Directory.GetParent(table).ToString(), _lawInfo.DataPath + "\\Accounting", StringComparison.OrdinalIgnoreCase)))))) {
+                && (Tables.Any(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase)) || skipDDCheck)
+                && (string.Equals(Path.GetFullPath(Directory.GetParent(table).ToString()), Path.GetFullPath(_lawInfo.DataPath), StringComparison.OrdinalIgnoreCase) 
+                || string.Equals(Path.GetFullPath(Directory.GetParent(table).ToString()), Path.GetFullPath(_lawInfo.DataPath + "\\Accounting"), StringComparison.OrdinalIgnoreCase)))) {
                 _log.Write(table + " is in the current database.", LogLevel.Normal);
                 return true;
             }

@@ -58,8 +58,8 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
         }
 
         /// <summary>
-        /// Name lookup ignores case. With filePathRequired, the value must also be an existing file
-        /// ending in ".adt", so it must both match a dictionary table name and be a path on disk.
+        /// The file name without its extension must match a dictionary table name, ignoring case.
+        /// With filePathRequired, the value must also be an existing file ending in ".adt".
         /// </summary>
         public void ValidateIsTable(string value, bool filePathRequired = false)
         {
@@ -68,7 +68,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                 throw new ValidationException("Required");
             }
 
-            if (!_dataDictionary.Tables.Any(t => string.Equals(t.Name, value, StringComparison.OrdinalIgnoreCase)) 
+            if (!_dataDictionary.Tables.Any(t => string.Equals(t.Name, Path.GetFileNameWithoutExtension(value), StringComparison.OrdinalIgnoreCase)) 
                 || (filePathRequired && (!_ioExtensions.FileExists(value) || !value.EndsWith(".adt", StringComparison.OrdinalIgnoreCase))))
             {
                 throw new ValidationException("Not found or not a table");

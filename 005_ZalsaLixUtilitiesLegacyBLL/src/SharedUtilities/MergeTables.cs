@@ -539,8 +539,8 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
 
             ThrowIfCancellationRequested();
             // The backup is taken before any schema change or data write, so cancellation or a
-            // 7057 can be rolled back through RestoreBackup.
-            _connection.SaveBackup(CurrentTable, true);
+            // 7057 can be rolled back through RestoreBackup. It replaces an earlier merge's backup.
+            _connection.SaveBackup(CurrentTable, true, true);
             ThrowIfCancellationRequested();
 
             if (AddMissingFields)
