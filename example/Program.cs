@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Abstractions;
+using Advantage.Data.Provider;
 using IWshRuntimeLibrary;
 using Prism.Events;
 using ZalsaLix.Utilities.Common.BLL;
@@ -87,7 +88,7 @@ namespace ZalsaLix.Utilities.Example
                 connection.Disconnect(true);
                 return 0;
             }
-            catch (Exception e) when (e is ValidationException || e is DataAccessUnsupportedException || e is DataAccessException || e is DatabaseLockedException)
+            catch (Exception e) when (e is ValidationException || e is DataAccessUnsupportedException || e is DataAccessException || e is DatabaseLockedException || e is AdsException)
             {
                 Console.Error.WriteLine(e.Message);
                 return 1;

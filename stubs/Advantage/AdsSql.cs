@@ -2,6 +2,7 @@
 // rewrites the ADS forms this project sends into SQLite's.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -120,6 +121,26 @@ namespace Advantage.Data.Provider
                     var length = two == "<>" || two == "<=" || two == ">=" || two == "!=" || two == "||" ? 2 : 1;
                     tokens.Add(new Token(TokenKind.Symbol, sql.Substring(i, length)));
                     i += length;
+                }
+            }
+            return tokens;
+        }
+
+        /// <summary>
+        /// Puts each :name placeholder's value in its place, as a string literal or NULL.
+        /// </summary>
+        public static List<Token> Bind(List<Token> tokens, List<AdsParameter> parameters)
+        {
+            for (var i = tokens.Count - 2; i >= 0 && parameters.Count > 0; i--)
+            {
+                if (tokens[i].IsSymbol(":") && tokens[i + 1].Kind == TokenKind.Word)
+                {
+                    var parameter = parameters.FirstOrDefault(p => string.Equals(p.ParameterName.TrimStart(':'), tokens[i + 1].Text, StringComparison.OrdinalIgnoreCase))
+                        ?? throw new AdsException("No value was given for :" + tokens[i + 1].Text, AdsError.SqlError);
+                    tokens[i] = parameter.Value == null || parameter.Value is DBNull
+                        ? new Token(TokenKind.Word, "NULL")
+                        : new Token(TokenKind.String, Literal(Convert.ToString(parameter.Value, CultureInfo.InvariantCulture)));
+                    tokens.RemoveAt(i + 1);
                 }
             }
             return tokens;

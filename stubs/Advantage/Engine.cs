@@ -473,13 +473,13 @@ namespace Advantage.Data.Provider
 
         #region Execution
 
-        internal AdsResult Execute(string sql)
+        internal AdsResult Execute(string sql, List<AdsParameter> parameters)
         {
             CheckNotKilled();
             var result = new AdsResult { RowsAffected = 0 };
             try
             {
-                var statements = AdsSql.SplitStatements(AdsSql.Tokenize(sql));
+                var statements = AdsSql.SplitStatements(AdsSql.Bind(AdsSql.Tokenize(sql), parameters));
                 if (statements.Count > 0 && AdsSql.Significant(statements[0])[0].Is("DECLARE"))
                 {
                     RunCursorScript(statements, result);

@@ -248,6 +248,11 @@ namespace Advantage.Data.Provider
 
         public new AdsConnection Connection { get; set; }
 
+        /// <summary>
+        /// The values of the statement's :name placeholders, bound when the command runs.
+        /// </summary>
+        public new List<AdsParameter> Parameters { get; } = new List<AdsParameter>();
+
         protected override DbConnection DbConnection
         {
             get => Connection;
@@ -278,7 +283,7 @@ namespace Advantage.Data.Provider
             {
                 throw new InvalidOperationException("The command has no open connection.");
             }
-            return Connection.Execute(CommandText);
+            return Connection.Execute(CommandText, Parameters);
         }
 
         public override int ExecuteNonQuery()
@@ -314,6 +319,19 @@ namespace Advantage.Data.Provider
         {
             Connection.Verify(sql);
         }
+    }
+
+    public class AdsParameter
+    {
+        public AdsParameter(string parameterName, object value)
+        {
+            ParameterName = parameterName;
+            Value = value;
+        }
+
+        public string ParameterName { get; }
+
+        public object Value { get; }
     }
 
     /// <summary>
@@ -442,7 +460,7 @@ namespace Advantage.Data.Provider
 
         public int Fill(DataTable dataTable)
         {
-            var result = _command.Connection.Execute(_command.CommandText);
+            var result = _command.Connection.Execute(_command.CommandText, _command.Parameters);
             if (result.Table == null)
             {
                 return 0;

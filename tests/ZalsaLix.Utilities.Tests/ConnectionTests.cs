@@ -146,9 +146,17 @@ namespace ZalsaLix.Utilities.Tests
 
                 db.Connection.Disconnect();
                 db.Connection.SetCredentials("AdsSys", "wrong");
-                var unanswered = new ZalsaLix.Utilities.Legacy.BLL.DataAccess.AdsConnectionWrapper(db.Log, db.FileSystem, new Prism.Events.EventAggregator(), db.LawInfo);
+                var events = new Prism.Events.EventAggregator();
+                var unanswered = new ZalsaLix.Utilities.Legacy.BLL.DataAccess.AdsConnectionWrapper(db.Log, db.FileSystem, events, db.LawInfo);
                 var ex = Assert.Throws<DataAccessException>(() => unanswered.Connect(false, db.DataPath));
                 Assert.Equal(7078, ex.Number);
+
+                // A backup that cannot connect warns once, then fails with the login's number.
+                var warnings = new List<string>();
+                events.GetEvent<ZalsaLix.Utilities.Common.Events.ShowMsgBox>().Subscribe(e => warnings.Add(e.Title));
+                ZalsaLix.Utilities.Legacy.BLL.DataAccess.DBConfig.BackupWarned = false;
+                Assert.Equal(7078, Assert.Throws<DataAccessException>(() => unanswered.SaveBackup("law1")).Number);
+                Assert.Equal(new[] { "Backup Failed" }, warnings);
             }
         }
 

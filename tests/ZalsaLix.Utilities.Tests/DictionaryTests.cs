@@ -125,6 +125,7 @@ namespace ZalsaLix.Utilities.Tests
                 Assert.False(db.Progress.IsIndeterminate);
 
                 Assert.Throws<DataAccessException>(() => db.TableInfo.GetTableContents("SELECT [NOPE] FROM [law3]"));
+                Assert.False(db.Progress.IsIndeterminate);
             }
         }
 

@@ -16,8 +16,10 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 {
     /// <summary>
     /// The connection to the ADS database that the repositories and services share, built on
-    /// AdsConnectionHandler. Errors from the provider reach callers as DataAccessException, with the
-    /// ADS error number.
+    /// AdsConnectionHandler. The reads (GetDataTable, GetDataSet, ExecuteReader,
+    /// ExecuteExtendedReader, ExecuteScalar) let the provider's AdsException through to the callers'
+    /// catches; the other members' errors reach callers as DataAccessException, with the ADS error
+    /// number.
     /// </summary>
     public class AdsConnectionWrapper : IAdsConnectionWrapper
     {
@@ -134,9 +136,13 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
         /// </summary>
         private void CheckNoOtherUsers()
         {
-            var users = ExecuteScalar("SELECT COUNT(*) FROM (EXECUTE PROCEDURE sp_mgGetTableUsers('" +
-                (DataPath + "\\abacus.add").Replace("'", "''") + "')) tu WHERE [ApplicationID] <> '" +
-                (Globals.AppShortName + ".exe").Replace("'", "''") + "'", true);
+            var users = Run("sp_mgGetTableUsers", true, () =>
+            {
+                _handler.CreateCommand("SELECT COUNT(*) FROM (EXECUTE PROCEDURE sp_mgGetTableUsers(:dictionary)) tu WHERE [ApplicationID] <> :application");
+                _handler.Command.Parameters.Add(new AdsParameter("dictionary", DataPath + "\\abacus.add"));
+                _handler.Command.Parameters.Add(new AdsParameter("application", Globals.AppShortName + ".exe"));
+                return _handler.ExecuteScalar();
+            });
 
             if (Convert.ToInt32(users) > 0)
             {
@@ -160,16 +166,24 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
             _handler.Disconnect(DisconnectType.Flush);
         }
 
-        private T Run<T>(string sqlStatement, bool hideQuery, Func<T> action)
+        /// <summary>
+        /// Logs the statement and runs it; the provider's AdsException reaches the caller.
+        /// </summary>
+        private T Read<T>(string sqlStatement, bool hideQuery, Func<T> action)
         {
             if (!hideQuery)
             {
                 _log.Write("SQL: " + sqlStatement, LogLevel.Debug);
             }
 
+            return action();
+        }
+
+        private T Run<T>(string sqlStatement, bool hideQuery, Func<T> action)
+        {
             try
             {
-                return action();
+                return Read(sqlStatement, hideQuery, action);
             }
             catch (AdsException e)
             {
@@ -179,12 +193,12 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
         public DataTable GetDataTable(string sqlStatement)
         {
-            return Run(sqlStatement, false, () => _handler.GetDataTable(sqlStatement));
+            return Read(sqlStatement, false, () => _handler.GetDataTable(sqlStatement));
         }
 
         public DataSet GetDataSet(string sqlStatement)
         {
-            return Run(sqlStatement, false, () => _handler.GetDataSet(sqlStatement));
+            return Read(sqlStatement, false, () => _handler.GetDataSet(sqlStatement));
         }
 
         public void DisableTriggers()
@@ -209,7 +223,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
         public DbDataReader ExecuteReader(string sqlStatement, bool hideQuery = false, bool schemaOnly = false)
         {
-            return Run(sqlStatement, hideQuery, () =>
+            return Read(sqlStatement, hideQuery, () =>
             {
                 _handler.CreateCommand(sqlStatement);
                 return _handler.ExecuteReader(schemaOnly);
@@ -218,7 +232,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
         public AdsExtendedReader ExecuteExtendedReader(string sqlStatement, bool hideQuery = false, bool schemaOnly = false)
         {
-            return Run(sqlStatement, hideQuery, () =>
+            return Read(sqlStatement, hideQuery, () =>
             {
                 _handler.CreateCommand(sqlStatement);
                 return _handler.ExecuteAdsExtendedReader(schemaOnly);
@@ -227,7 +241,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
         public object ExecuteScalar(string sqlStatement, bool hideQuery = false)
         {
-            return Run(sqlStatement, hideQuery, () =>
+            return Read(sqlStatement, hideQuery, () =>
             {
                 _handler.CreateCommand(sqlStatement);
                 return _handler.ExecuteScalar();
@@ -280,7 +294,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
                 _handler.CopyTable(tableName, backupFolder);
                 _log.Write("Backup of " + tableName + " saved to: " + backupFolder, LogLevel.Backup);
             }
-            catch (Exception e) when (e is AdsException || e is IOException || e is UnauthorizedAccessException)
+            catch (Exception e) when (e is AdsException || e is DataAccessException || e is IOException || e is UnauthorizedAccessException)
             {
                 if (promptFailure && !DBConfig.BackupWarned)
                 {
@@ -288,7 +302,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
                     _events.GetEvent<ShowMsgBox>().Publish(new ShowMsgBoxEventArgs("A backup of " + tableName + " could not be saved to " + backupFolder +
                         ". The operation will not go ahead without one.", "Backup Failed", MessageIcon.Warning));
                 }
-                throw new DataAccessException("An error occurred saving a backup of " + tableName + " to " + backupFolder, e, (e as AdsException)?.Number ?? 0);
+                throw new DataAccessException("An error occurred saving a backup of " + tableName + " to " + backupFolder, e, (e as AdsException)?.Number ?? (e as DataAccessException)?.Number ?? 0);
             }
         }
 
