@@ -802,6 +802,12 @@ namespace Advantage.Data.Provider
             {
                 throw new AdsException("The requested object was not found in the data dictionary: " + name, AdsError.NotInDictionary);
             }
+            if (file != null && keepFile)
+            {
+                // Cleared before the dictionary row goes: it fails (7008) while another program
+                // holds the file, and the table then stays whole in the dictionary.
+                AdsTableFile.SetBinding(file, null);
+            }
             if (inDictionary)
             {
                 Scalar("DELETE FROM ads_tables WHERE Name = @p0 COLLATE NOCASE", name);
@@ -813,7 +819,6 @@ namespace Advantage.Data.Provider
             }
             if (keepFile)
             {
-                AdsTableFile.SetBinding(file, null);
                 return;
             }
             foreach (var extension in new[] { ".adt", ".adi", ".adm" })
