@@ -59,13 +59,18 @@ namespace ZalsaLix.Utilities.Tests
                 export.WriteCollectionToExcel(path, new List<Row> { new Row { Code = "A", Count = 1 }, new Row { Code = "B", Count = 2 } }, "Codes", "Codes in use");
                 export.WriteCollectionToExcel(path, new List<Single> { new Single { Value = "x" } }, "Codes");
                 export.WriteCollectionToExcel(path, new List<Row>(), "Codes");
-                export.SaveExcel();
-
+                export.WriteCollectionToExcel(path, new List<Row> { new Row { Code = "C" } }, "Codes");
                 var table = new DataTable();
                 table.Columns.Add("Name");
                 table.Rows.Add("law1");
+                export.WriteDataTableToExcel(path, table, "Tables");
+                export.SaveExcel();
+
+                // After a save that failed, the next save writes the path it is given.
                 var tablesPath = folder.File("tables.xlsx");
-                new ExportService(folder.Log, new FileSystem()).WriteAndSaveDataTableToExcel(tablesPath, table, "Tables");
+                var retried = new ExportService(folder.Log, new FileSystem());
+                Assert.Throws<OperationFailedException>(() => retried.WriteAndSaveDataTableToExcel(folder.File("missing/tables.xlsx"), table, "Tables"));
+                retried.WriteAndSaveDataTableToExcel(tablesPath, table, "Tables");
 
                 using (var package = new ExcelPackage(new FileInfo(path)))
                 {
@@ -77,7 +82,8 @@ namespace ZalsaLix.Utilities.Tests
                     Assert.Equal("B", codes.Cells[5, 1].Value);
                     // The one-property block has no header row and starts after one spare column.
                     Assert.Equal("x", codes.Cells[1, 4].Value);
-
+                    Assert.Equal("Code", codes.Cells[1, 6].Value);
+                    Assert.Equal("law1", package.Workbook.Worksheets["Tables"].Cells[2, 1].Value);
                 }
 
                 using (var package = new ExcelPackage(new FileInfo(tablesPath)))

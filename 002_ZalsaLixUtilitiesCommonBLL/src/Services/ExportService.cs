@@ -32,10 +32,6 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         private readonly IFileSystem _fileSystem;
 
         private int _nextColumn = 1;
-        /// <summary>
-        /// Increases with every DataTable written and is never reset for the life of the instance.
-        /// </summary>
-        private int _tableNum = 1;
         private string _prevWorksheet;
         private ExcelPackage _excelPackage;
         #endregion
@@ -177,8 +173,8 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // AutoFit the columns being added
             worksheet.Cells[worksheet.Dimension.Address].AutoFitColumns();
 
-            // Increment our next starting column, add one for a little spacing
-            _nextColumn += worksheet.Dimension.End.Column + 1;
+            // The next block starts after the sheet's last column, with one spare column for spacing
+            _nextColumn = worksheet.Dimension.End.Column + 2;
             _prevWorksheet = worksheetName;
         }
 
@@ -187,11 +183,17 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // An empty table is still written, as a header row.
             _log.WriteMethod();
 
-            // Get a unique counter name for the new data table
-            table.TableName = "Table" + _tableNum;
-            _tableNum++;
-
             InitializeExcelPackage(path);
+
+            // Get a unique counter name for the new data table: the first "Table" + n that the
+            // workbook does not hold yet, as a collection's tables and an earlier file's are named
+            // the same way
+            var tableNum = 1;
+            while (_excelPackage.Workbook.Worksheets.SelectMany(w => w.Tables).Any(t => string.Equals(t.Name, "Table" + tableNum, StringComparison.OrdinalIgnoreCase)))
+            {
+                tableNum++;
+            }
+            table.TableName = "Table" + tableNum;
             var worksheet = GetWorksheet(worksheetName);
 
             var row = 1;
@@ -220,8 +222,8 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // AutoFit the columns being added
             worksheet.Cells[worksheet.Dimension.Address].AutoFitColumns();
 
-            // Increment our next starting column, add one for a little spacing
-            _nextColumn += worksheet.Dimension.End.Column + 1;
+            // The next block starts after the sheet's last column, with one spare column for spacing
+            _nextColumn = worksheet.Dimension.End.Column + 2;
             _prevWorksheet = worksheetName;
         }
 
@@ -234,6 +236,17 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // Clearing the field makes the next write open a new package. Because DeleteExisting
             // is now false, that package builds on the saved file.
             _excelPackage = null;
+        }
+
+        /// <summary>
+        /// Drops the package of a failed write or save, so the next write opens the path it is
+        /// given and starts its worksheet at the first column.
+        /// </summary>
+        private void DiscardExcelPackage()
+        {
+            _excelPackage?.Dispose();
+            _excelPackage = null;
+            _prevWorksheet = null;
         }
 
         public void WriteAndSaveCollectionToExcel<T>(string path, IEnumerable<T> records, string worksheetName = "Worksheet", string description = null)
@@ -251,7 +264,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             }
             catch(Exception ex)
             {
-                // A failure after the package opened leaves it open, and the next write reuses it.
+                DiscardExcelPackage();
                 throw new OperationFailedException($@"An error occurred writing the collection to the Excel file at: {Path.GetFullPath(path)}", ex);
             }
         }
@@ -270,6 +283,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             }
             catch (Exception ex)
             {
+                DiscardExcelPackage();
                 throw new OperationFailedException($@"An error occurred writing the data table to the Excel file at: {Path.GetFullPath(path)}", ex);
             }
         }
