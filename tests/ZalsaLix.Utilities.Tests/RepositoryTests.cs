@@ -218,6 +218,17 @@ namespace ZalsaLix.Utilities.Tests
 
                 xref.CreateBadEntries();
                 Assert.NotEmpty(xref.GetInvalidNameLinks().Concat<object>(xref.GetInvalidMatterLinks()));
+
+                // Two rows, one with a blank U_ID: every try ends in the exhaustion error, none loops.
+                db.Sql("DELETE FROM [law9] WHERE [U_ID] = 'X3'");
+                db.Sql("UPDATE [law9] SET [U_ID] = '' WHERE [U_ID] = 'X2'");
+                db.Tables.GetXrefTable();
+                var tries = System.Threading.Tasks.Task.Run(() =>
+                {
+                    for (int i = 0; i < 10; i++)
+                        Assert.Throws<System.InvalidOperationException>(() => new XrefRepository(db.Log, db.Connection, db.Tables).CreateBadEntries());
+                });
+                Assert.True(tries.Wait(System.TimeSpan.FromSeconds(20)), "CreateBadEntries did not return");
             }
         }
     }

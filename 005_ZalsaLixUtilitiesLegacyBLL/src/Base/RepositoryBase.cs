@@ -78,9 +78,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Base
             {
                 while ((result == -1 || _indexesUsed.Contains(result)) || _invalidUIDIndexes.Contains(result))
                 {
-                    // Both indexes already used and indexes known to have blank UIDs count as
-                    // exhausted.
-                    if (_indexesUsed.Count + _invalidUIDIndexes.Count == maxIndex)
+                    // Indexes known to have blank UIDs are already among the used ones, so each
+                    // index is counted once.
+                    if (_indexesUsed.Count == maxIndex)
                     {
                         // cannot return anymore records - validation should prevent this
                         throw new InvalidOperationException("The table provided does not have enough valid records to test all provided issues. "
