@@ -4,12 +4,12 @@
  * assemblies that import them.
  *
  * kernel32: GetPrivateProfileStringW and WritePrivateProfileStringW read and write real INI files
- * (a null key deletes the section, a null value deletes the key); GetCurrentProcess.
- * advapi32: the privilege calls succeed, as they do for an administrator. RegLoadKey and
- * RegUnLoadKey are a plain stand-in for hive loading: a profile's hive is kept in the folder
- * "<NTUser.dat>.hive" beside the file, and loading links that folder into Mono's registry as
- * HKEY_USERS\<subkey> (Mono keeps each key as a folder, named in lower case), so settings written to
- * the loaded user land in that profile; unloading removes the link.
+ * (a null key deletes the section, a null value deletes the key); GetCurrentProcess, CloseHandle.
+ * advapi32: the privilege calls succeed for the restore and backup privileges, as they do for an
+ * administrator. RegLoadKey and RegUnLoadKey are a plain stand-in for hive loading: a profile's hive
+ * is kept in the folder "<NTUser.dat>.hive" beside the file, and loading links that folder into
+ * Mono's registry as HKEY_USERS\<subkey> (Mono keeps each key as a folder, named in lower case), so
+ * settings written to the loaded user land in that profile; unloading removes the link.
  *
  * Build: gcc -shared -fPIC -o libwin32.so win32.c
  */
@@ -250,30 +250,47 @@ done:
     return result;
 }
 
-int GetCurrentProcess(void)
+/* The process token; a token handle is its address, as wide as a pointer like a real handle. */
+static int process_token;
+
+intptr_t GetCurrentProcess(void)
 {
     return -1;
 }
 
 typedef struct { int LowPart; int HighPart; } LUID;
 
+/* TOKEN_PRIVILEGES holding one LUID_AND_ATTRIBUTES entry: the count comes first. */
+typedef struct { int PrivilegeCount; LUID Luid; int Attributes; } TOKEN_PRIVILEGES;
+
+static int known_privilege(LUID luid)
+{
+    return luid.HighPart == 0 && (luid.LowPart == 17 || luid.LowPart == 18);
+}
+
 int LookupPrivilegeValue(const char *systemName, const char *name, LUID *luid)
 {
     if (!name) return 0;
     luid->HighPart = 0;
     luid->LowPart = strcmp(name, "SeRestorePrivilege") == 0 ? 18 : strcmp(name, "SeBackupPrivilege") == 0 ? 17 : 0;
-    return luid->LowPart != 0;
+    return known_privilege(*luid);
 }
 
-int OpenProcessToken(int process, int access, int *token)
+int OpenProcessToken(intptr_t process, int access, intptr_t *token)
 {
-    *token = 1;
+    if (process != -1) return 0;
+    *token = (intptr_t)&process_token;
     return 1;
 }
 
-int AdjustTokenPrivileges(int token, int disableAll, void *newState, int bufferLength, int previousState, int returnLength)
+int AdjustTokenPrivileges(intptr_t token, int disableAll, TOKEN_PRIVILEGES *newState, int bufferLength, int previousState, int returnLength)
 {
-    return token != 0;
+    return token == (intptr_t)&process_token && newState && newState->PrivilegeCount == 1 && known_privilege(newState->Luid);
+}
+
+int CloseHandle(intptr_t handle)
+{
+    return handle == (intptr_t)&process_token;
 }
 
 /* The folder Mono keeps HKEY_USERS\<subkey> in. */

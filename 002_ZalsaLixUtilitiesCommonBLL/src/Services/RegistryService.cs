@@ -89,9 +89,9 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct TOKEN_PRIVILEGES
         {
+            public int PrivilegeCount;
             public LUID Luid;
             public int Attributes;
-            public int PrivilegeCount;
         }
 
         /// <summary>
@@ -122,10 +122,13 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         /// <param name="tokenhandle"></param>
         /// <returns></returns>
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int OpenProcessToken(int ProcessHandle, int DesiredAccess, ref int tokenhandle);
+        private static extern int OpenProcessToken(IntPtr ProcessHandle, int DesiredAccess, ref IntPtr tokenhandle);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
-        private static extern int GetCurrentProcess();
+        private static extern IntPtr GetCurrentProcess();
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr handle);
 
         /// <summary>
         /// Looks up privilige value
@@ -149,7 +152,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         /// <param name="Returnlength">The returnlength.</param>
         /// <returns></returns>
         [DllImport("advapi32.dll", CharSet = CharSet.Auto)]
-        private static extern int AdjustTokenPrivileges(int tokenhandle, int disableprivs,
+        private static extern int AdjustTokenPrivileges(IntPtr tokenhandle, int disableprivs,
                     [MarshalAs(UnmanagedType.Struct)] ref TOKEN_PRIVILEGES Newstate,
                                                         int bufferlength, int PreviousState, int Returnlength);
 
@@ -528,7 +531,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         private void GetPrivileges()
         {
             _log.WriteMethod();
-            var tokenhandle = 0;
+            var tokenhandle = IntPtr.Zero;
 
             var adjPriv = default(TOKEN_PRIVILEGES);
 
@@ -567,18 +570,25 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 throw new System.ComponentModel.Win32Exception("Error occurred running OpenProcessToken on the current process.");
             }
 
-            // AdjustTokenPrivileges can return nonzero even when it did not assign every
-            // privilege, so a zero result is the only failure caught here.
-            ret = AdjustTokenPrivileges(tokenhandle, 0, ref adjPriv, 1024, 0, 0);
-            if (ret == 0)
+            try
             {
-                throw new System.ComponentModel.Win32Exception("Error occurred running AdjustTokenPrivileges for registry restore.");
-            }
+                // AdjustTokenPrivileges can return nonzero even when it did not assign every
+                // privilege, so a zero result is the only failure caught here.
+                ret = AdjustTokenPrivileges(tokenhandle, 0, ref adjPriv, 1024, 0, 0);
+                if (ret == 0)
+                {
+                    throw new System.ComponentModel.Win32Exception("Error occurred running AdjustTokenPrivileges for registry restore.");
+                }
 
-            ret = AdjustTokenPrivileges(tokenhandle, 0, ref currTkPriv, 1024, 0, 0);
-            if (ret == 0)
+                ret = AdjustTokenPrivileges(tokenhandle, 0, ref currTkPriv, 1024, 0, 0);
+                if (ret == 0)
+                {
+                    throw new System.ComponentModel.Win32Exception("Error occurred running AdjustTokenPrivileges for registry backup.");
+                }
+            }
+            finally
             {
-                throw new System.ComponentModel.Win32Exception("Error occurred running AdjustTokenPrivileges for registry backup.");
+                CloseHandle(tokenhandle);
             }
 
             // The flag is static and shared by every instance. It is set only after both
