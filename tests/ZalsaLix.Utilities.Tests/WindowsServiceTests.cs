@@ -101,7 +101,11 @@ namespace ZalsaLix.Utilities.Tests
                 Assert.True(File.Exists(profile + "/NTUser.dat.hive/software/test/values.xml"));
                 registry.Load(profile, sid);
                 Assert.Equal("on", registry.ReadAsString(sid + @"\Software\Test", "Setting"));
-                registry.Unload(sid);
+                // The hive is found under HKEY_USERS whatever the service's BaseKey.
+                var currentUser = new RegistryService(folder.Log);
+                Assert.False(currentUser.Load(profile, sid));
+                Assert.True(currentUser.Unload(sid));
+                Assert.False(registry.KeyExists(sid));
             }
         }
 

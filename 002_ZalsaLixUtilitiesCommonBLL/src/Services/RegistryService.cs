@@ -526,6 +526,17 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         }
 
         /// <summary>
+        /// Whether a hive is loaded under HKEY_USERS as the subkey, whatever BaseKey is
+        /// </summary>
+        private static bool IsLoaded(string subkey)
+        {
+            using (var hive = Registry.Users.OpenSubKey(subkey))
+            {
+                return hive != null;
+            }
+        }
+
+        /// <summary>
         /// Gain privilege required to restore a key to the registry
         /// </summary>
         private void GetPrivileges()
@@ -617,9 +628,9 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 throw new ArgumentException("Parameter cannot be null or empty", nameof(imagePath));
             }
 
-            // A key already present under that name is reported as false, and the hive file is not
-            // loaded again.
-            if (KeyExists(subkey))
+            // A hive already loaded under that name in HKEY_USERS is reported as false, and the hive
+            // file is not loaded again.
+            if (IsLoaded(subkey))
             {
                 _log.Write("User at: " + imagePath + " is already loaded into the registry. No action necessary.", LogLevel.Trace);
                 return false;
@@ -667,9 +678,9 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 throw new ArgumentException("Parameter cannot be null or empty", nameof(subkey));
             }
 
-            // A key that is not present returns false without calling the API, mirroring the Load
-            // check.
-            if (!KeyExists(subkey))
+            // A hive that is not loaded under HKEY_USERS returns false without calling the API,
+            // mirroring the Load check.
+            if (!IsLoaded(subkey))
             {
                 _log.Write("Registry key is already unloaded at: " + subkey + ". No action necessary.", LogLevel.Trace);
                 return false;
