@@ -327,6 +327,7 @@ namespace ZalsaLix.Utilities.Tests
                     Assert.Equal("fileserver", mapped.GetServerName());
                     Assert.False(mapped.IsLocal);
                     Assert.Equal(@"\\fileserver\share\abacus\v23", mapped.ConvertPathToServerNameUNC(@"Z:\abacus\v23"));
+                    Assert.Equal(@"\\fileserver\share\abacus\v23 data", mapped.ConvertPathToServerNameUNC(@"Z:\abacus\v23 data"));
                 }
                 finally
                 {

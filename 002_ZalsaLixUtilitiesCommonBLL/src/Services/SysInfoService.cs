@@ -521,8 +521,9 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // the path is kept under AbacusServerName.
             var currentUriUNC = new Uri(curUNCPath);
             // AbacusServerName is not resolved here, so GetServerName should run first.
-            // Uri.AbsolutePath keeps escapes, so a space appears as "%20".
-            return @"\\" + AbacusServerName + currentUriUNC.AbsolutePath.Replace('/', '\\');
+            // Uri.AbsolutePath keeps escapes (a space as "%20"), so they are turned back into the
+            // real characters.
+            return @"\\" + AbacusServerName + Uri.UnescapeDataString(currentUriUNC.AbsolutePath).Replace('/', '\\');
         }
     }
 }
