@@ -64,6 +64,7 @@ namespace ZalsaLix.Utilities.Tests
                 table.Columns.Add("Name");
                 table.Rows.Add("law1");
                 export.WriteDataTableToExcel(path, table, "Tables");
+                export.WriteCollectionToExcel(path, new List<Single> { new Single { Value = "y" } }, "Codes");
                 export.SaveExcel();
 
                 // After a save that failed, the next save writes the path it is given.
@@ -83,6 +84,8 @@ namespace ZalsaLix.Utilities.Tests
                     // The one-property block has no header row and starts after one spare column.
                     Assert.Equal("x", codes.Cells[1, 4].Value);
                     Assert.Equal("Code", codes.Cells[1, 6].Value);
+                    // Back on Codes after Tables, the block goes after Codes' last column.
+                    Assert.Equal("y", codes.Cells[1, 9].Value);
                     Assert.Equal("law1", package.Workbook.Worksheets["Tables"].Cells[2, 1].Value);
                 }
 

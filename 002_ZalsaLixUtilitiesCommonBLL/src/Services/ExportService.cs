@@ -136,10 +136,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // Let's set our first cells on which to load the list (and column headers)  to 1,1 since no description is being added
             int row = 1;
 
-            // Reset the column if this is a new worksheet
+            // Another worksheet continues after its own last column, with one spare column, or
+            // at the first column when it is new
             if (_prevWorksheet != worksheetName)
             {
-                _nextColumn = 1;
+                _nextColumn = worksheet.Dimension == null ? 1 : worksheet.Dimension.End.Column + 2;
             }
 
             // If a valid description is being supplied, add it the the appropriate cell (A1) and move our starting cells to A3
@@ -198,10 +199,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 
             var row = 1;
 
-            // Reset the column if this is a new worksheet
+            // Another worksheet continues after its own last column, with one spare column, or
+            // at the first column when it is new
             if (_prevWorksheet != worksheetName)
             {
-                _nextColumn = 1;
+                _nextColumn = worksheet.Dimension == null ? 1 : worksheet.Dimension.End.Column + 2;
             }
 
             // If a valid description is being supplied, add it the the appropriate cell (A1) and move our starting cells to A3
