@@ -436,6 +436,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             {
                 // At this point, we're pretty sure we have a supported version installed, in terms of the version number.
                 VersionSupported = true;
+                VersionUnsupportedReason = null;
             }
 
             // Now test whether the Outlook bitness is supported.
@@ -461,8 +462,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 }
             }
             
-            // VersionUnsupportedReason is never cleared, so a reason left over from an earlier
-            // failing call is logged again even when this test passes.
+            // A supported version number clears the reason of an earlier failing call.
             if (VersionUnsupportedReason != null)
             {
                 _log.Write(VersionUnsupportedReason, LogLevel.Warning);
@@ -671,7 +671,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                             // after that only a strictly higher one replaces it.
                             if (testVersion.CompareTo(AddinDisplayVersion) > 0)
                             {
-                                AddinDisplayVersion = new Version(testVersion.Major, testVersion.Minor, testVersion.Build);
+                                AddinDisplayVersion = new Version(testVersion.Major, testVersion.Minor, Math.Max(testVersion.Build, 0));
                             }
                         }
                         else

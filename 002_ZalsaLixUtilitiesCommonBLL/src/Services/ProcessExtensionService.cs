@@ -24,6 +24,10 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             _log.WriteMethod();
             // The name must be given without ".exe", as GetProcessesByName expects.
             var ps = Process.GetProcessesByName(processName);
+            foreach (var p in ps)
+            {
+                p.Dispose();
+            }
             if (ps.Length != 0)
             {
                 _log.Write(processName + " is currently open", LogLevel.Debug);
@@ -88,6 +92,10 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                                                            "due to an elevation mismatch between " + Globals.AppTitle 
                                                            + " and the process, or an antivirus restriction. " +
                                                            "Please close the application manually.", e);
+                    }
+                    finally
+                    {
+                        p.Dispose();
                     }
                 }
             }

@@ -78,6 +78,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             var identity = WindowsIdentity.GetCurrent();
             var principal = new WindowsPrincipal(identity);
             RunningAsAdministrator = principal.IsInRole(WindowsBuiltInRole.Administrator);
+            identity.Dispose();
             _log.WriteInfo("Running as Administrator: " + RunningAsAdministrator);
             return RunningAsAdministrator == true;
         }
@@ -95,7 +96,9 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                     // If WMI returns more than one setting, the last one wins. Reading a missing
                     // property throws, and GetEnvironment catches that.
                     mode = item["TerminalServerMode"].ToString();
+                    item.Dispose();
                 }
+                collection.Dispose();
 
                 // If the query returns no rows, mode stays null and the method reports true, so
                 // "nothing found" is treated as activated.
@@ -190,8 +193,6 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 
                 const string windowsNtVersionKey = "ReleaseId";
                 var windowsNtVersionValue = _registry.ReadAsString(windowsNTPath, windowsNtVersionKey);
-                // The subkey is closed only on this branch. When ProductName is empty the method
-                // throws and the subkey stays open.
                 _registry.CloseSubKey();
                 if (!String.IsNullOrWhiteSpace(windowsNtVersionValue))
                     WindowsEdition += ", Version " + windowsNtVersionValue;
@@ -199,7 +200,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 _log.Write("Windows Edition: " + WindowsEdition, LogLevel.Debug);
             }
             else
+            {
+                // The subkey is closed before the throw too.
+                _registry.CloseSubKey();
                 throw new ValueNotFoundException("Windows product name could not be found in the registry at " + _registry.BaseKey.Name + @"\" + windowsNTPath);
+            }
 
             return WindowsEdition;
         }

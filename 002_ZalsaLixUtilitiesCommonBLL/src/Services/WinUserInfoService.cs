@@ -182,8 +182,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 		{
 			using (var searcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem"))
 			{
-				ManagementObjectCollection collection = searcher.Get();
-				return (string)collection.Cast<ManagementBaseObject>().First()["UserName"];
+				using (ManagementObjectCollection collection = searcher.Get())
+				using (var item = collection.Cast<ManagementBaseObject>().First())
+				{
+					return (string)item["UserName"];
+				}
 			}
 		}
 
@@ -352,6 +355,8 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 			{
 				_log.WriteUser("User principal could not be obtained from AD.", user.DomainAndUser, LogLevel.Debug);
 			}
+			principal?.Dispose();
+			pc.Dispose();
 		}
 
 		/// <summary>
