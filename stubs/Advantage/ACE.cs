@@ -75,6 +75,14 @@ namespace AdvantageClientEngine
             return AE_SUCCESS;
         }
 
+        public static uint AdsCloseTable(IntPtr hTable)
+        {
+            lock (Tables)
+            {
+                return Tables.Remove(hTable) ? AE_SUCCESS : AE_INVALID_HANDLE;
+            }
+        }
+
         /// <summary>
         /// Frees a table from its data dictionary.
         /// </summary>

@@ -252,7 +252,16 @@ namespace ZalsaLix.Utilities.Tests
                 dictionary.Disconnect(DisconnectType.All);
                 Assert.False(free.IsConnected);
                 Assert.Empty(AdsConnectionHandler.Connections);
+                // A number freed by a disconnect and reused does not clash with one still held.
+                var third = new AdsConnectionHandler(db.Log, db.FileSystem) { ConnectionString = new AdsConnectionStringGenerator(db.DataPath, true, false, false).Build() };
+                dictionary.Connect();
                 free.Connect();
+                third.Connect();
+                dictionary.Disconnect();
+                dictionary.Connect();
+                free.Disconnect();
+                free.Connect();
+                Assert.Equal(3, AdsConnectionHandler.Connections.Count);
                 free.Disconnect(DisconnectType.Flush);
                 Assert.False(free.IsConnected);
 

@@ -174,9 +174,8 @@ namespace ZalsaLix.Utilities.DataAccess
         {
             lock (_connectLock)
             {
-                // The new number is one past the key returned by Last(), which is only the largest
-                // key if entries were added in ascending order; removing entries can break that
-                // order.
+                // The new number is one past the largest key in use. Enumeration order is no guide,
+                // as a removed entry's slot is reused by the next one added.
                 if (Connections.Count > 0)
                 {
                     bool keepTrying = false;
@@ -187,7 +186,7 @@ namespace ZalsaLix.Utilities.DataAccess
                         {
                             // Retries until the read succeeds, with a 100 ms pause between tries;
                             // the loop has no upper limit.
-                            ConnectionNum = Connections.Last().Key + 1;
+                            ConnectionNum = Connections.Keys.Max() + 1;
                             keepTrying = true;
                         }
                         catch (Exception e)
@@ -350,29 +349,35 @@ namespace ZalsaLix.Utilities.DataAccess
                 Connection.CloseCachedTables();
                 Connection.Close();
 
-                Connections.Remove(ConnectionNum);
-                Commands.Remove(ConnectionNum);
+                lock (_connectLock)
+                {
+                    Connections.Remove(ConnectionNum);
+                    Commands.Remove(ConnectionNum);
+                }
 
                 _log.Write("Database connection closed at index: " + ConnectionNum + " successfully");
             }
 
             if (disconnectType == DisconnectType.All || disconnectType == DisconnectType.Flush)
             {
-                _log.Write(Connections.Count + " additional connections will be closed.");
-                // ElementAt inside the loop walks the dictionary each time, so the cost is
-                // quadratic; the entries are cleared only after every one has been closed.
-                for (int i = 0; i < Connections.Count; i++)
+                lock (_connectLock)
                 {
-                    AdsConnection cur = Connections.ElementAt(i).Value;
-
-                    if (cur != null)
+                    _log.Write(Connections.Count + " additional connections will be closed.");
+                    // ElementAt inside the loop walks the dictionary each time, so the cost is
+                    // quadratic; the entries are cleared only after every one has been closed.
+                    for (int i = 0; i < Connections.Count; i++)
                     {
-                        cur.CloseCachedTables();
-                        cur.Close();
+                        AdsConnection cur = Connections.ElementAt(i).Value;
+
+                        if (cur != null)
+                        {
+                            cur.CloseCachedTables();
+                            cur.Close();
+                        }
                     }
+                    Connections.Clear();
+                    Commands.Clear();
                 }
-                Connections.Clear();
-                Commands.Clear();
             }
 
             if (disconnectType == DisconnectType.Flush)
@@ -621,9 +626,11 @@ namespace ZalsaLix.Utilities.DataAccess
 
             // Opens a schema-only reader; CopyTable on the reader then copies the table, honoring
             // any active filters.
-            AdsExtendedReader rdr = ExecuteAdsExtendedReader(true);
-            // The destination file takes the source table's name inside destinationPath.
-            rdr.CopyTable(AdsExtendedReader.FilterOption.RespectFilters, destinationPath + "\\" + tableName);
+            using (AdsExtendedReader rdr = ExecuteAdsExtendedReader(true))
+            {
+                // The destination file takes the source table's name inside destinationPath.
+                rdr.CopyTable(AdsExtendedReader.FilterOption.RespectFilters, destinationPath + "\\" + tableName);
+            }
         }
 
         /// <summary>
@@ -664,10 +671,16 @@ namespace ZalsaLix.Utilities.DataAccess
         private void ACEOpenTable(string table)
         {
             // Reuses the cached handle only when the name is the same string; a different table
-            // opens a new handle and overwrites the old one without closing it.
+            // closes the old handle and opens a new one.
             if ((lastAceTableHandle != IntPtr.Zero) && (lastAceTableOpened == table))
             {
                 return;
+            }
+
+            if (lastAceTableHandle != IntPtr.Zero)
+            {
+                ACE_Table.ACE.AdsCloseTable(lastAceTableHandle);
+                lastAceTableHandle = IntPtr.Zero;
             }
 
             IntPtr hConnection;
