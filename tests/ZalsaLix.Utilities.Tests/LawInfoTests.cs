@@ -168,6 +168,12 @@ namespace ZalsaLix.Utilities.Tests
             Directory.CreateDirectory(_db.DataPath + "\\Accounting");
             _db.LawInfo.StartAccounting();
             Assert.True(SpinWait.SpinUntil(() => File.Exists(_db.DataPath + "\\started.txt") && File.Exists(_db.DataPath + "\\Accounting\\started.txt"), 20000));
+
+            // Without the settings the paths are built from, the start is refused with its reason.
+            Settings.Default.DataFolderName = null;
+            Assert.Contains("Data Path", Assert.Throws<InvalidOperationException>(() => _db.LawInfo.StartZalsaLix()).Message);
+            Settings.Default.ProgramsPath = "";
+            Assert.Contains("Programs Path", Assert.Throws<InvalidOperationException>(() => _db.LawInfo.StartZalsaLix()).Message);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 
 namespace ZalsaLix.Utilities.Legacy.BLL.Base
 {
@@ -79,8 +80,8 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Base
                 while ((result == -1 || _indexesUsed.Contains(result)) || _invalidUIDIndexes.Contains(result))
                 {
                     // Indexes known to have blank UIDs are already among the used ones, so each
-                    // index is counted once.
-                    if (_indexesUsed.Count == maxIndex)
+                    // index is counted once; only the indexes in the range count.
+                    if (_indexesUsed.Count(i => i >= minIndex && i < maxIndex) == maxIndex - minIndex)
                     {
                         // cannot return anymore records - validation should prevent this
                         throw new InvalidOperationException("The table provided does not have enough valid records to test all provided issues. "
@@ -135,16 +136,16 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Base
         {
             if (sqlStatement != null)
             {
-                // The reader is never closed or disposed here.
-                DbDataReader reader = _connection.ExecuteReader(sqlStatement);
-
-                while (reader.Read())
+                using (DbDataReader reader = _connection.ExecuteReader(sqlStatement))
                 {
-                    string val = GetStringFromDB(reader.GetValue(0));
-
-                    if (!string.IsNullOrWhiteSpace(val))
+                    while (reader.Read())
                     {
-                        _uidsFromSQL.Add(val);
+                        string val = GetStringFromDB(reader.GetValue(0));
+
+                        if (!string.IsNullOrWhiteSpace(val))
+                        {
+                            _uidsFromSQL.Add(val);
+                        }
                     }
                 }
             }

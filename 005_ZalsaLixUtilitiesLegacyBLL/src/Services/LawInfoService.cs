@@ -951,10 +951,12 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
         private void LaunchAbacus(bool accounting = false, string workingDirectory = null)
         {
 
-            if(workingDirectory == null)
+            // LawWinPath and DataPath always hold a backslash, so the settings they are built from
+            // are checked.
+            if(workingDirectory == null && !string.IsNullOrWhiteSpace(_settings.VersionPath) && !string.IsNullOrWhiteSpace(_settings.DataFolderName))
                 workingDirectory = DataPath;
 
-            if(string.IsNullOrWhiteSpace(LawWinPath))
+            if(string.IsNullOrWhiteSpace(_settings.ProgramsPath))
                 throw new InvalidOperationException($"ZalsaLix could not be launched, as no valid Programs Path has been specified in Settings.");
 
             if(string.IsNullOrWhiteSpace(workingDirectory))
