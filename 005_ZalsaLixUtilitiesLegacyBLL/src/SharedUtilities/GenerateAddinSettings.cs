@@ -85,24 +85,29 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
             }
 
             _registry.BaseKey = Registry.Users;
-            // AutoClose is off so the subkey stays open across all the writes, then closed once.
-            // An exception in between leaves AutoClose false.
+            // AutoClose is off so the subkey stays open across all the writes, then closed once,
+            // also when a write throws.
             _registry.AutoClose = false;
-            _registry.Write(subkey, "OutlookAbacusPath", _settings.ProgramsPath + @"\lawwin.exe");
-            _registry.Write(subkey, "OutlookAutoXRef", ConvertBoolToStringForRegistry(_settings.AddinAutofillLink));
-            _registry.Write(subkey, "OutlookBillFromPM", ConvertBoolToStringForRegistry(_settings.AddinBillEmailsFromPM));
-            _registry.Write(subkey, "OutlookDataDir", usersDataPath);
-            _registry.Write(subkey, "OutlookLinkedDocsUI", ConvertBoolToStringForRegistry(_settings.AddinShowBrowse));
-            // When the ID was looked up rather than supplied, this is still the user's original,
-            // possibly empty, AbacusUserID.
-            _registry.Write(subkey, "OutlookOperator", user.AbacusUserID);
-            _registry.Write(subkey, "OutlookPickAttachments", ConvertBoolToStringForRegistry(_settings.AddinSelectAttachments));
-            _registry.Write(subkey, "OutlookSaveAttachments", ConvertBoolToStringForRegistry(_settings.AddinSaveAttachments));
-            _registry.Write(subkey, "OutlookShiftLink", ConvertBoolToIntForRegistry(_settings.AddinShowLinkAndSend), RegistryValueKind.DWord);
-            _registry.Write(subkey, "OutlookFlushTempFiles", ".T.");
-            _registry.Write(subkey, "OutlookSpawnAbacus", ".T.");
-            _registry.Write(subkey, "OutlookSpellCheckAll", ".F.");
-            _registry.CloseSubKey();
+            try
+            {
+                _registry.Write(subkey, "OutlookAbacusPath", _settings.ProgramsPath + @"\lawwin.exe");
+                _registry.Write(subkey, "OutlookAutoXRef", ConvertBoolToStringForRegistry(_settings.AddinAutofillLink));
+                _registry.Write(subkey, "OutlookBillFromPM", ConvertBoolToStringForRegistry(_settings.AddinBillEmailsFromPM));
+                _registry.Write(subkey, "OutlookDataDir", usersDataPath);
+                _registry.Write(subkey, "OutlookLinkedDocsUI", ConvertBoolToStringForRegistry(_settings.AddinShowBrowse));
+                // A looked-up ID is here too, as GetAbacusUserID stores it on the user.
+                _registry.Write(subkey, "OutlookOperator", user.AbacusUserID);
+                _registry.Write(subkey, "OutlookPickAttachments", ConvertBoolToStringForRegistry(_settings.AddinSelectAttachments));
+                _registry.Write(subkey, "OutlookSaveAttachments", ConvertBoolToStringForRegistry(_settings.AddinSaveAttachments));
+                _registry.Write(subkey, "OutlookShiftLink", ConvertBoolToIntForRegistry(_settings.AddinShowLinkAndSend), RegistryValueKind.DWord);
+                _registry.Write(subkey, "OutlookFlushTempFiles", ".T.");
+                _registry.Write(subkey, "OutlookSpawnAbacus", ".T.");
+                _registry.Write(subkey, "OutlookSpellCheckAll", ".F.");
+            }
+            finally
+            {
+                _registry.CloseSubKey();
+            }
             _registry.AutoClose = true;
 
             _log.WriteUser("Outlook add-in settings written to registry at: " + subkey, user.DomainAndUser);
@@ -175,9 +180,10 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 string subkey = user.SID + @"\Software\Abacus Data Systems\OutlookAddIn";
 
                 // Users that fail validation are skipped before their hive is loaded, and progress
-                // is not advanced for them.
+                // is advanced for them too.
                 if (!ValidateUserID(user))
                 {
+                    _progress.Value++;
                     continue;
                 }
 
