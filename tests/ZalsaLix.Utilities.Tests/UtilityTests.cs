@@ -65,6 +65,28 @@ namespace ZalsaLix.Utilities.Tests
                 Assert.True(db.Dictionary.TableInDatabase("law1"));
                 db.Connection.Connect(true, db.DataPath + "\\ALROTemp");
                 Assert.Equal("OLD", db.Connection.GetDataTable("SELECT [ID] FROM [law1]").Rows[0][0]);
+
+                // A path left after replace is turned off is not used; a replacement's memo goes
+                // beside a table that had none; a failed copy puts the table back in the dictionary.
+                var newer = db.Folder.File("newer");
+                Directory.CreateDirectory(newer);
+                CreateFreeTable(newer + "/law1", "[ID] char(10)", "'NEWER'");
+                File.WriteAllText(newer + "/law1.adm", "memo");
+                repair = db.NewTableRepair();
+                repair.TableToRepair = "law1";
+                repair.ReplaceTable = true;
+                repair.ReplacementTable = newer + "/law1.adt";
+                repair.ReplaceTable = false;
+                repair.ExecuteAndDisconnect();
+                Assert.Equal("NEW", Rows(db, "SELECT [ID] FROM [law1]").Rows[0][0]);
+                repair.ReplaceTable = true;
+                repair.ExecuteAndDisconnect();
+                Assert.Equal("NEWER", Rows(db, "SELECT [ID] FROM [law1]").Rows[0][0]);
+                Assert.Equal("memo", File.ReadAllText(db.DataPath + "\\law1.adm"));
+                File.Delete(newer + "/law1.adt");
+                Assert.Throws<OperationFailedException>(() => repair.ExecuteAndDisconnect());
+                db.Dictionary.GetTableNames();
+                Assert.True(db.Dictionary.TableInDatabase("law1"));
             }
         }
 

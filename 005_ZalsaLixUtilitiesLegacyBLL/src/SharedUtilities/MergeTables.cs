@@ -445,6 +445,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
         private void RestoreBackup(string currentTableName)
         {
             _tableRepair.TableToRepair = currentTableName;
+            _tableRepair.ReplaceTable = true;
             // The backup is read from the ALROTemp folder under the data path as <table>.adt. This
             // relies on SaveBackup having written it there before the merge.
             _tableRepair.ReplacementTable = _lawInfo.DataPath + "\\ALROTemp\\" + currentTableName + ".adt";

@@ -176,7 +176,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 {
                     TableInDataDictionary = false;
 
-                    if (!string.IsNullOrWhiteSpace(ReplacementTable))
+                    if (ReplaceTable && !string.IsNullOrWhiteSpace(ReplacementTable))
                     {
                         throw new InvalidOperationException("The table specified cannot be replaced because it NOT in the data dictionary. If you want to integrate the replacement table into the data dictionary, copy it into the data directory, then specify that table for a standard Table Repair (no replacement) on it.");
                     }
@@ -203,7 +203,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
             {
                 TableMemoPath = typedTablePath;
 
-                if (!string.IsNullOrWhiteSpace(ReplacementTable))
+                if (ReplaceTable && !string.IsNullOrWhiteSpace(ReplacementTable))
                 {
                     ReplacementMemoPath = ReplacementTable.Substring(0, ReplacementTable.Length - 1) + "m";
                     // Within this branch TableMemoPath has just been set, so the check fails only
@@ -264,8 +264,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
 
             if (_fileSystem.File.Exists(replacementMemoPath))
             {
-                // The memo is copied only if the replacement has one. TableMemoPath is null when
-                // the original table had no memo.
+                // The memo is copied only if the replacement has one. When the original table had
+                // no memo, it goes beside the table under the table's name.
+                TableMemoPath = TableMemoPath ?? TableFullPath.Substring(0, TableFullPath.Length - 1) + "m";
                 _fileSystem.File.Copy(replacementMemoPath, TableMemoPath, true);
                 _log.Write($"Replacement memo copied to data directory at: {TableMemoPath}", LogLevel.Diagnostics);
             }
@@ -278,7 +279,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
 
             ParseTableEntry();
 
-            if (!string.IsNullOrWhiteSpace(ReplacementTable))
+            if (ReplaceTable && !string.IsNullOrWhiteSpace(ReplacementTable))
             {
                 _log.Write($"Replacement table was specified: {ReplacementTable}", LogLevel.Status);
                 _connection.Connect();
@@ -295,7 +296,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 _dataDictionary.RemoveTable(TableFullPath, true);
             }
 
-            if (!string.IsNullOrWhiteSpace(ReplacementTable))
+            if (ReplaceTable && !string.IsNullOrWhiteSpace(ReplacementTable))
             {
                 try
                 {
@@ -304,8 +305,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 catch (Exception ex)
                 {
                     var exceptionMessage = $"Could not copy replacement table to the data directory at: {TableFullPath}. Replacement cannot proceed.";
-                    // Any copy failure is wrapped. At that point the table is already out of the
-                    // dictionary and is not re-added.
+                    // Any copy failure is wrapped. The table, already out of the dictionary, is
+                    // added back as it is on disk.
+                    _dataDictionary.AddTable(TableFullPath);
                     throw new OperationFailedException(exceptionMessage, ex);
                 }
             }
@@ -317,8 +319,14 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
         {
             // This variant closes the connection afterwards. RestoreBackup in MergeTables calls
             // Execute directly, so the merge's connection handling stays in charge.
-            Execute();
-            _connection.Disconnect(true);
+            try
+            {
+                Execute();
+            }
+            finally
+            {
+                _connection.Disconnect(true);
+            }
         }
 
         #endregion
