@@ -147,6 +147,9 @@ namespace ZalsaLix.Utilities.Tests
                 merge.CheckIfMismatchedFieldTypes();
 
                 Assert.Equal(new[] { "B", "C", "C" }, merge.GetDifferencesTable().AsEnumerable().Select(r => r.Field<string>("U_ID")));
+                merge.MergeModified = false;
+                Assert.Equal(new[] { "C", "C" }, merge.GetDifferencesTable().AsEnumerable().Select(r => r.Field<string>("U_ID")));
+                merge.MergeModified = true;
                 Assert.Equal("C", merge.GetTableOfUniqueIdentifierValuesThatAreDuplicated(true).Rows.Cast<DataRow>().Single()[0]);
                 Assert.Empty(merge.GetTableOfUniqueIdentifierValuesThatAreDuplicated(false).Rows);
 
@@ -172,6 +175,27 @@ namespace ZalsaLix.Utilities.Tests
                 Assert.Throws<ValidationException>(() => merge.ValidateMergeAndModifiedKey());
                 var ex = Assert.Throws<ValidationException>(() => merge.CheckIfMismatchedFields());
                 Assert.Contains("EXTRA", ex.Message);
+
+                // Another merge table is compared anew, so its mismatched type is found.
+                Directory.CreateDirectory(db.Folder.File("typed"));
+                CreateFreeTable(db.Folder.File("typed/law1"), "[U_ID] char(10), [NAME] integer", "'Z', 1");
+                merge.MergeTable = db.Folder.File("typed/law1.adt");
+                Assert.Throws<ValidationException>(() => merge.CheckIfMismatchedFieldTypes());
+
+                // Cancelled after the missing fields were added, the table is restored from the backup.
+                merge.MergeTable = db.Folder.File("merge/law1.adt");
+                merge.Keys.Clear();
+                merge.Keys.Add("NAME");
+                merge.AddMissingFields = true;
+                db.Progress.PropertyChanged += (sender, e) =>
+                {
+                    if (db.Progress.Operation == "Adding missing fields")
+                    {
+                        db.Progress.CancellationSource.Cancel();
+                    }
+                };
+                Assert.Throws<OperationCanceledException>(() => merge.Execute());
+                Assert.DoesNotContain("EXTRA", db.TableInfo.GetFields("law1"));
             }
         }
 

@@ -222,8 +222,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                 // Adds to the first table every field that is in the second but not the first,
                 // using the definitions built in ObtainDifferenceInfo.
                 _tableInfo.AddFields(table, FieldsNotInMaster);
-                // FieldsNotInMaster and the other results are not cleared, so they still describe
-                // the layout before the fields were added.
+                // FieldsNotInMaster is cleared, as those fields now exist, so a later call compares
+                // again; the other results still describe the layout before the fields were added.
+                FieldsNotInMaster.Clear();
                 FieldsInMaster = _tableInfo.GetFields(table);
             }
             else

@@ -216,9 +216,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 }
             }
 
-            // ModifiedKey is only assigned here. When MergeModified is false, any value left from
-            // an earlier call stays in place, and the SQL builders still add the modified
-            // condition.
+            // ModifiedKey is only assigned here. It is cleared first, so with MergeModified false
+            // the SQL builders add no modified condition.
+            ModifiedKey = null;
             if (MergeModified)
             {
                 if (currentFields.Contains("TIME_STAMP"))
@@ -274,9 +274,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
         {
             _log.WriteMethod();
             var currentFileName = Path.GetFileNameWithoutExtension(CurrentTable);
-            // This reuses a comparison already run by CheckIfMismatchedFields when one exists. It
-            // compares again only when no master fields are cached.
-            if (_tableComparison.FieldsInMaster == null || _tableComparison.FieldsInMaster.Count == 0)
+            // This reuses a comparison already run by CheckIfMismatchedFields for the same tables.
+            // It compares again when no master fields are cached or the tables have changed.
+            if (_tableComparison.FieldsInMaster == null || _tableComparison.FieldsInMaster.Count == 0
+                || !string.Equals(_tableComparison.FirstTableLastTested, CurrentTable, StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(_tableComparison.SecondTableLastTested, MergeTable, StringComparison.OrdinalIgnoreCase))
             {
                 _tableComparison.CompareStructures(CurrentTable, MergeTable);
             }
@@ -544,21 +546,35 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
             _connection.SaveBackup(CurrentTable, true, true);
             ThrowIfCancellationRequested();
 
-            if (AddMissingFields)
+            try
             {
-                _progress.Operation = "Adding missing fields";
-                _tableComparison.AddMissingFields(CurrentTable, MergeTable);
-                // This disconnects after the schema change, before the merge opens its own
-                // connection.
-                _connection.Disconnect();
+                if (AddMissingFields)
+                {
+                    _progress.Operation = "Adding missing fields";
+                    _tableComparison.AddMissingFields(CurrentTable, MergeTable);
+                    // This disconnects after the schema change, before the merge opens its own
+                    // connection.
+                    _connection.Disconnect();
+                }
+
+                ThrowIfCancellationRequested();
+
+                _progress.Operation = "Performing merge";
+                PerformMergeSQL();
             }
-
-            ThrowIfCancellationRequested();
-
-            _progress.Operation = "Performing merge";
-            PerformMergeSQL();
-
-            _connection.Disconnect(true);
+            catch (OperationCanceledException) when (_progress.CancellationSource?.IsCancellationRequested == true)
+            {
+                // A cancel after the backup restores it, undoing added fields and merged records.
+                _log.Write("Merge was cancelled by the user.", LogLevel.Backup);
+                RestoreBackup(Path.GetFileNameWithoutExtension(CurrentTable));
+                throw;
+            }
+            finally
+            {
+                // The merge's connection, with triggers and autoinc enforcement off, is closed
+                // whether the merge succeeded or not.
+                _connection.Disconnect(true);
+            }
         }
 
         #endregion
