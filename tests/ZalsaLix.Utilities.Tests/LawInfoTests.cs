@@ -206,7 +206,8 @@ namespace ZalsaLix.Utilities.Tests
             // \\127.0.0.1\<temp folder>\... names the test's own folder by address; \\tmp\<temp folder>
             // is the same folder by name, as Linux reads a doubled leading slash.
             var share = Path.GetFileName(_db.Folder.Path);
-            Shortcut(PublicDesktop + "/ZalsaLix.lnk", $@"\\127.0.0.1\{share}\programs\lawwin.exe", $@"\\127.0.0.1\{share}\v23\data");
+            Directory.CreateDirectory(_db.VersionPath + "\\my data");
+            Shortcut(PublicDesktop + "/ZalsaLix.lnk", $@"\\127.0.0.1\{share}\programs\lawwin.exe", $@"\\127.0.0.1\{share}\v23\my data");
             var sysInfo = new SysInfoService(_db.Log, _db.IO, new RegistryService(_db.Log));
             var root = Globals.AbacusRoot;
             try
@@ -220,7 +221,7 @@ namespace ZalsaLix.Utilities.Tests
 
                 var fixedShortcut = (IWshShortcut)new WshShell().CreateShortcut(PublicDesktop + "/ZalsaLix.lnk");
                 Assert.Equal($@"\\tmp\{share}\programs\lawwin.exe", fixedShortcut.TargetPath);
-                Assert.Equal($@"\\tmp\{share}\v23\data", fixedShortcut.WorkingDirectory);
+                Assert.Equal($@"\\tmp\{share}\v23\my data", fixedShortcut.WorkingDirectory);
                 Assert.Null(NewShortcuts(sysInfo).TestMappedviaIPAddress());
             }
             finally

@@ -179,10 +179,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.BusinessObjects
         private void SetProgramsPath(IWshShortcut shortcut)
         {
             var targetPath = shortcut.TargetPath;
-            // Cuts the file name off the target path by length alone, so any casing matches. For
-            // example, "C:\Abacus\LawWin.exe" (20 chars) minus "\LawWin.exe" (11 chars) gives
-            // "C:\Abacus".
-            ProgramsPath = shortcut.TargetPath.Substring(0, targetPath.Length - "\\LawWin.exe".Length);
+            // Cuts the file name off the target path at its last backslash, so any casing and
+            // either program matches. For example, "C:\Abacus\LawWin.exe" gives "C:\Abacus".
+            ProgramsPath = targetPath.Substring(0, targetPath.LastIndexOf('\\'));
 
             _log.Write("Path to lawwin.exe (from shortcut: " + shortcut.FullName  + "): " + targetPath);
         }
@@ -315,10 +314,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.BusinessObjects
                 // example, \\host\share\LawWin.exe gives the AbsolutePath "/share/LawWin.exe".
                 Uri startInUri = new Uri(currentStartInPath);
 
-                // Swaps the host for the server name and turns the slashes back. For example,
-                // "/share/LawWin.exe" becomes \\SERVER\share\LawWin.exe.
-                newTargetPath = @"\\" + _sysInfo.AbacusServerName + targetUri.AbsolutePath.Replace('/', '\\');
-                newStartInPath = @"\\" + _sysInfo.AbacusServerName + startInUri.AbsolutePath.Replace('/', '\\');
+                // Swaps the host for the server name, turns escapes such as "%20" back into their
+                // characters and the slashes back. For example, "/share/LawWin.exe" becomes
+                // \\SERVER\share\LawWin.exe.
+                newTargetPath = @"\\" + _sysInfo.AbacusServerName + Uri.UnescapeDataString(targetUri.AbsolutePath).Replace('/', '\\');
+                newStartInPath = @"\\" + _sysInfo.AbacusServerName + Uri.UnescapeDataString(startInUri.AbsolutePath).Replace('/', '\\');
 
                 _log.Write("New Target Path: " + newTargetPath);
                 _log.Write("New Working Directory: " + newStartInPath);
