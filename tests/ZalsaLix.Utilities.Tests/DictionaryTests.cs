@@ -110,6 +110,7 @@ namespace ZalsaLix.Utilities.Tests
                 var fields = db.TableInfo.GetExtendedFieldsList("law3");
                 Assert.Equal(new[] { "char:10:0", "numeric:12:3", "integer:4:0", "memo:9:0" }, fields.Select(f => $"{f.Type}:{f.Size}:{f.Decimals}"));
                 Assert.Equal(2, fields.Single(f => f.Name == "ENTRY").Ordinal);
+                Assert.Equal(fields.Select(f => f.Name), db.TableInfo.GetExtendedFieldsList("LAW3").Select(f => f.Name));
 
                 var freeFields = db.TableInfo.GetExtendedFieldsList(db.DataPath + "\\free\\Other.adt");
                 Assert.Equal(2, freeFields.Single(f => f.Name == "AMOUNT").Decimals);

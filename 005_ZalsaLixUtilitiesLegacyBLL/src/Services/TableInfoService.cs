@@ -119,13 +119,14 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                 // Always connects as a non-free (dictionary) connection, whatever form the table
                 // argument takes.
                 _connection.Connect(false, null);
-                var reader = _connection.ExecuteReader(strSQL);
-
-                // Only column names are read from the reader, so no rows need to be fetched.
-                for (int i = 0; i < reader.FieldCount; i++)
+                using (var reader = _connection.ExecuteReader(strSQL))
                 {
-                    string columnName = reader.GetName(i);
-                    fields.Add(columnName);
+                    // Only column names are read from the reader, so no rows need to be fetched.
+                    for (int i = 0; i < reader.FieldCount; i++)
+                    {
+                        string columnName = reader.GetName(i);
+                        fields.Add(columnName);
+                    }
                 }
 
                 return fields;
@@ -153,10 +154,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
             {
                 table = tableName;
 
-                // This match is case-sensitive, unlike ValidateIsTable. A table found by
-                // TableInDatabase whose dictionary name differs only in case is still opened as
-                // free.
-                if (_dataDictionary.Tables != null && _dataDictionary.Tables.Any(t => t.Name == tableName))
+                // This match ignores case, as TableInDatabase does, so a name given in another
+                // case is still opened through the dictionary.
+                if (_dataDictionary.Tables != null && _dataDictionary.Tables.Any(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase)))
                 {
                     isFreeTable = false;
                 }
@@ -167,8 +167,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
             try
             {
                 _connection.Connect(isFreeTable, null);
-                var reader = _connection.ExecuteReader(strSQL);
-                var schemaTable = reader.GetSchemaTable();
+                DataTable schemaTable;
+                using (var reader = _connection.ExecuteReader(strSQL))
+                {
+                    schemaTable = reader.GetSchemaTable();
+                }
                 foreach (DataRow row in schemaTable.Rows)
                 {
                     string name = (string)row["ColumnName"];
@@ -207,10 +210,13 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
 
                 string tableName = Path.GetFileNameWithoutExtension(table); 
                 _connection.Connect(isFreeTable, dataPath);
-                var reader = _connection.ExecuteExtendedReader("SELECT * FROM [" + tableName + "]", false);
-                // RespectFilters means the count follows any filters the provider applies, which
-                // may differ from the physical row count.
-                int recordCount = reader.GetRecordCount((AdsExtendedReader.FilterOption.RespectFilters));
+                int recordCount;
+                using (var reader = _connection.ExecuteExtendedReader("SELECT * FROM [" + tableName + "]", false))
+                {
+                    // RespectFilters means the count follows any filters the provider applies,
+                    // which may differ from the physical row count.
+                    recordCount = reader.GetRecordCount((AdsExtendedReader.FilterOption.RespectFilters));
+                }
                 _log.Write("Record count found from " + tableName + ": " + recordCount);
                 return recordCount;
             }
