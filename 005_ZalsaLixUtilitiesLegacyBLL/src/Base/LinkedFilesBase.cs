@@ -275,10 +275,6 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Base
 
                 recordCount = _connection.ExecuteNonQuery(sql);
 
-                // Disconnect is only reached on success; on an ADS error the method rethrows
-                // without disconnecting here.
-                _connection.Disconnect();
-
                 _log.Write(recordCount + " invalid links were deleted successfully.");
             }
             catch (Advantage.Data.Provider.AdsException ex)
@@ -291,6 +287,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Base
                 // Other ADS errors are wrapped with the provider's error number so callers can
                 // inspect it.
                 throw new DataAccessException("An error occurred executing SQL to delete invalid links.", ex, ex.Number);
+            }
+            finally
+            {
+                // The connection is closed whether the delete succeeded or not.
+                _connection.Disconnect();
             }
         }
     }

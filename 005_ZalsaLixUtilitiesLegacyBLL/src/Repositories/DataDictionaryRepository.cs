@@ -110,23 +110,25 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
             List<LegacyTable> tableList = new List<LegacyTable>();
             _connection.Connect();
             string stmt = "SELECT [Name], [Table_Relative_Path] FROM system.tables ORDER BY [Name]";
-            DbDataReader reader = _connection.ExecuteReader(stmt);
-            while (reader.Read())
+            using (DbDataReader reader = _connection.ExecuteReader(stmt))
             {
-                string tableName = reader.GetValue(0).ToString();
-                string path = reader.GetValue(1).ToString();
-                bool isAccounting = false;
-                // Only a relative path starting with ".\accounting" marks an accounting table; any
-                // other location is treated as non-accounting.
-                if (path.StartsWith(".\\accounting", StringComparison.OrdinalIgnoreCase))
+                while (reader.Read())
                 {
-                    isAccounting = true;
-                }
-                // The reader may return a name more than once, so only the first row for each name
-                // (ignoring case) is kept, along with its accounting flag.
-                if (!tableList.Any(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase)))
-                {
-                    tableList.Add(new LegacyTable(tableName, isAccounting));
+                    string tableName = reader.GetValue(0).ToString();
+                    string path = reader.GetValue(1).ToString();
+                    bool isAccounting = false;
+                    // Only a relative path starting with ".\accounting" marks an accounting table;
+                    // any other location is treated as non-accounting.
+                    if (path.StartsWith(".\\accounting", StringComparison.OrdinalIgnoreCase))
+                    {
+                        isAccounting = true;
+                    }
+                    // The reader may return a name more than once, so only the first row for each
+                    // name (ignoring case) is kept, along with its accounting flag.
+                    if (!tableList.Any(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        tableList.Add(new LegacyTable(tableName, isAccounting));
+                    }
                 }
             }
             // Assigning a new collection raises the new-collection notification through the
@@ -183,11 +185,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
             _connection.Connect();
             _connection.ExecuteNonQuery(sqlStatement);
             // Removal from the list is skipped when the list is empty or not loaded, which leaves
-            // it consistent with a later reload. Matching here is case-sensitive, unlike the other
-            // name comparisons.
+            // it consistent with a later reload. Matching here ignores case, like the other name
+            // comparisons.
             if (!keepTable && Tables != null && Tables.Count > 0)
             {
-                Tables.RemoveAll(t => string.Equals(t.Name, tableName));
+                Tables.RemoveAll(t => string.Equals(t.Name, tableName, StringComparison.OrdinalIgnoreCase));
                 _log.Write(tableName + " has been removed from the tables list.", LogLevel.Normal);
             }
         }
@@ -342,10 +344,10 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                 {
                     _log.WriteException(message, ex, ex.Number);
                     _log.Write("Since the table already exists in the data dictionary, no action is necessary. Table will be reintegrated, to avoid an ACE bug that causes a 7074 after attempting to add a table that already exists.", LogLevel.Debug);
-                    // Removing and then adding again calls this method recursively. If the
-                    // "already exists" error keeps coming back, the recursion has no limit.
+                    // Removing and then adding again is tried once; a further error goes straight
+                    // to the caller.
                     RemoveTable(tableName, false);
-                    AddTable(tablePath);
+                    ExecuteSQLAndAddTable(stmt, tableName, isAccountingTable);
                 }
                 else if (_connection.CouldTableNotBeOpened(ex.Number))
                 {

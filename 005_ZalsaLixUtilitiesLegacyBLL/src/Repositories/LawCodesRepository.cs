@@ -58,7 +58,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                      c.Field<string>("CODETYPE"),
                      codeType.ToString(),
                      StringComparison.OrdinalIgnoreCase
-                 )
+                 ) && c.Field<string>("CODE") != null
                  select c
                 ).DistinctBy(c => c.Field<string>("CODE")).
                 ToDictionary(
@@ -104,15 +104,16 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                              "GROUP BY [CODETYPE], [CODE] HAVING COUNT(*) > 1" +
                          ")";
 
-            var reader = _connection.ExecuteReader(sql);
-
-            while (reader.Read())
+            using (var reader = _connection.ExecuteReader(sql))
             {
-                string codeType = GetStringFromDB(reader.GetValue(0));
-                string code = GetStringFromDB(reader.GetValue(1));
-                string descript = GetStringFromDB(reader.GetValue(2));
+                while (reader.Read())
+                {
+                    string codeType = GetStringFromDB(reader.GetValue(0));
+                    string code = GetStringFromDB(reader.GetValue(1));
+                    string descript = GetStringFromDB(reader.GetValue(2));
 
-                lawCodes.Add(new LawCode(codeType.ToUpper(), code, descript));
+                    lawCodes.Add(new LawCode(codeType.ToUpper(), code, descript));
+                }
             }
 
             return lawCodes;

@@ -54,17 +54,18 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                          "WHERE [FILENAME] IS NOT NULL AND [FILENAME] <> '' " +
                          "AND [FILEALIAS] IS NOT NULL AND [FILEALIAS] <> ''";
 
-            var reader = _connection.ExecuteReader(sql);
-
-            while (reader.Read())
+            using (var reader = _connection.ExecuteReader(sql))
             {
-                string tbl = GetStringFromDB(reader.GetValue(0));
-                string alias = GetStringFromDB(reader.GetValue(1));
-
-                // The first row seen for a table wins, and later duplicates are ignored.
-                if (!DictAliases.ContainsKey(tbl))
+                while (reader.Read())
                 {
-                    DictAliases.Add(tbl, alias);
+                    string tbl = GetStringFromDB(reader.GetValue(0));
+                    string alias = GetStringFromDB(reader.GetValue(1));
+
+                    // The first row seen for a table wins, and later duplicates are ignored.
+                    if (!DictAliases.ContainsKey(tbl))
+                    {
+                        DictAliases.Add(tbl, alias);
+                    }
                 }
             }
         }
@@ -84,20 +85,21 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                          "WHERE [DBF_ALIAS] IS NOT NULL AND [DBF_ALIAS] <> '' " +
                          "AND [FIELD_NAME] IS NOT NULL AND [FIELD_NAME] <> ''";
 
-            var reader = _connection.ExecuteReader(sql);
-
-            while (reader.Read())
+            using (var reader = _connection.ExecuteReader(sql))
             {
-                string alias = GetStringFromDB(reader.GetValue(0));
-                string fieldName = GetStringFromDB(reader.GetValue(1));
-
-                // NAMENOTE and MATTNOTE fields are kept even though neither alias appears in the
-                // map.
-                if (DictAliases.ContainsValue(alias) ||
-                    alias == "NAMENOTE" ||
-                    alias == "MATTNOTE")
+                while (reader.Read())
                 {
-                    fields.Add(new TableField(alias, fieldName));
+                    string alias = GetStringFromDB(reader.GetValue(0));
+                    string fieldName = GetStringFromDB(reader.GetValue(1));
+
+                    // NAMENOTE and MATTNOTE fields are kept even though neither alias appears in the
+                    // map.
+                    if (DictAliases.ContainsValue(alias) ||
+                        alias == "NAMENOTE" ||
+                        alias == "MATTNOTE")
+                    {
+                        fields.Add(new TableField(alias, fieldName));
+                    }
                 }
             }
 

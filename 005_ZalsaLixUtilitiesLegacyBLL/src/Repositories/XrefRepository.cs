@@ -102,25 +102,26 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                       "ORDER BY xref.[LAST]";
             }
 
-            var reader = _connection.ExecuteReader(sql);
-
-            while (reader.Read())
+            using (var reader = _connection.ExecuteReader(sql))
             {
-                // Column indexes follow the SELECT list order and must change with it.
-                string id = GetStringFromDB(reader.GetValue(0));
-                string casenum = GetStringFromDB(reader.GetValue(1));
-                string type = GetStringFromDB(reader.GetValue(2));
-                string matter = GetStringFromDB(reader.GetValue(3));
-                string last = GetStringFromDB(reader.GetValue(4));
-                string uId = GetStringFromDB(reader.GetValue(5));
-                string uId1 = GetStringFromDB(reader.GetValue(6));
-                string uId3 = GetStringFromDB(reader.GetValue(7));
-                string nameId = GetStringFromDB(reader.GetValue(8));
-                string name = GetStringFromDB(reader.GetValue(9));
+                while (reader.Read())
+                {
+                    // Column indexes follow the SELECT list order and must change with it.
+                    string id = GetStringFromDB(reader.GetValue(0));
+                    string casenum = GetStringFromDB(reader.GetValue(1));
+                    string type = GetStringFromDB(reader.GetValue(2));
+                    string matter = GetStringFromDB(reader.GetValue(3));
+                    string last = GetStringFromDB(reader.GetValue(4));
+                    string uId = GetStringFromDB(reader.GetValue(5));
+                    string uId1 = GetStringFromDB(reader.GetValue(6));
+                    string uId3 = GetStringFromDB(reader.GetValue(7));
+                    string nameId = GetStringFromDB(reader.GetValue(8));
+                    string name = GetStringFromDB(reader.GetValue(9));
 
-                links.Add(new XrefNameComparison(id, casenum, type, matter, last, uId, uId1, uId3, nameId,
-                    name)
-                );
+                    links.Add(new XrefNameComparison(id, casenum, type, matter, last, uId, uId1, uId3, nameId,
+                        name)
+                    );
+                }
             }
 
             return links;
@@ -177,24 +178,25 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
                       "ORDER BY xref.[MATTER]";
             }
 
-            var reader = _connection.ExecuteReader(sql);
-
-            while (reader.Read())
+            using (var reader = _connection.ExecuteReader(sql))
             {
-                string id = GetStringFromDB(reader.GetValue(0));
-                string casenum = GetStringFromDB(reader.GetValue(1));
-                string type = GetStringFromDB(reader.GetValue(2));
-                string matter = GetStringFromDB(reader.GetValue(3));
-                string last = GetStringFromDB(reader.GetValue(4));
-                string uId = GetStringFromDB(reader.GetValue(5));
-                string uId1 = GetStringFromDB(reader.GetValue(6));
-                string uId3 = GetStringFromDB(reader.GetValue(7));
-                string matterNum = GetStringFromDB(reader.GetValue(8));
-                string matterName = GetStringFromDB(reader.GetValue(9));
+                while (reader.Read())
+                {
+                    string id = GetStringFromDB(reader.GetValue(0));
+                    string casenum = GetStringFromDB(reader.GetValue(1));
+                    string type = GetStringFromDB(reader.GetValue(2));
+                    string matter = GetStringFromDB(reader.GetValue(3));
+                    string last = GetStringFromDB(reader.GetValue(4));
+                    string uId = GetStringFromDB(reader.GetValue(5));
+                    string uId1 = GetStringFromDB(reader.GetValue(6));
+                    string uId3 = GetStringFromDB(reader.GetValue(7));
+                    string matterNum = GetStringFromDB(reader.GetValue(8));
+                    string matterName = GetStringFromDB(reader.GetValue(9));
 
-                links.Add(new XrefMatterComparison(id, casenum, type, matter, last, uId, uId1, uId3, matterNum,
-                    matterName)
-                );
+                    links.Add(new XrefMatterComparison(id, casenum, type, matter, last, uId, uId1, uId3, matterNum,
+                        matterName)
+                    );
+                }
             }
 
             return links;

@@ -344,6 +344,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                     lastUserBeingProcessed.Applications.Add(application);
                 }
             }
+            adsReader.Dispose();
 
             //add last user
             if (lastUserBeingProcessed.Username != null &&
@@ -525,26 +526,27 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
 
                 _connection.Connect(false, null, false, false);
 
-                DbDataReader adsReader = _connection.ExecuteReader(sqlSelect, true);
-
-                while (adsReader.Read())
+                using (DbDataReader adsReader = _connection.ExecuteReader(sqlSelect, true))
                 {
-                    string table = adsReader.GetValue(0).ToString();
-
-                    // With the LIKE filter every row should match here, so the Z: branch below
-                    // takes effect only for rows outside checkPath.
-                    if (table.StartsWith(checkPath, StringComparison.OrdinalIgnoreCase))
+                    while (adsReader.Read())
                     {
-                        //strip off anything else so that we keep the tables short
-                        table = Path.GetFileNameWithoutExtension(table);
-                    }
-                    else if (apcLocationOnWorkstation != null && table.StartsWith(apcLocationOnWorkstation, StringComparison.OrdinalIgnoreCase))
-                    {
-                        //Use Z: instead of the absolute path for APC redirected workstations
-                        table = table.Replace(apcLocationOnWorkstation, "Z:");
-                    }
+                        string table = adsReader.GetValue(0).ToString();
 
-                    tablesOpen.Add(table);
+                        // With the LIKE filter every row should match here, so the Z: branch below
+                        // takes effect only for rows outside checkPath.
+                        if (table.StartsWith(checkPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            //strip off anything else so that we keep the tables short
+                            table = Path.GetFileNameWithoutExtension(table);
+                        }
+                        else if (apcLocationOnWorkstation != null && table.StartsWith(apcLocationOnWorkstation, StringComparison.OrdinalIgnoreCase))
+                        {
+                            //Use Z: instead of the absolute path for APC redirected workstations
+                            table = table.Replace(apcLocationOnWorkstation, "Z:");
+                        }
+
+                        tablesOpen.Add(table);
+                    }
                 }
 
                 Users[i].TablesOpen = tablesOpen;
