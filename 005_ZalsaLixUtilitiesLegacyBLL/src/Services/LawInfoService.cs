@@ -503,11 +503,13 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                 catch (Exception ex)
                 {
                     _log.WriteException("An error occurred obtaining the version from lawwin.exe.", ex);
+                    // The version is unverified, so an earlier call's version and support flag
+                    // are cleared.
+                    AbacusVersion = null;
+                    AbacusVersionSupported = null;
                 }
 
 
-                // AbacusVersion may still hold a value from an earlier call, because it is not
-                // cleared before the check.
                 if (string.IsNullOrWhiteSpace(AbacusVersion))
                     throw new ValidationException("Abacus Version not found. Programs path invalid.");
 
