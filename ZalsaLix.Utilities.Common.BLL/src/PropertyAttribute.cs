@@ -29,9 +29,9 @@ namespace ZalsaLix.Utilities.Common.BLL
 
     public sealed class HideProperty : Attribute
     {
-        public HideProperty(bool editable)
+        public HideProperty(bool hide)
         {
-            Hide = editable;
+            Hide = hide;
         }
 
         public bool Hide { get; set; }

@@ -23,7 +23,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Interfaces
 		/// </summary>
 		DateTime ReadAsDateTime(string path, string key, DateTime defaultValue, string section);
 
-		void Write(string path, string key, string Value, string section);
+		void Write(string path, string key, string value, string section);
 
 		void DeleteKey(string path, string key, string section);
 

@@ -108,11 +108,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             worksheet.Cells[1, _nextColumn].Style.Font.Bold = true;
         }
 
-        private bool ShouldColumnHeadersBeWritten(Type T)
+        private bool ShouldColumnHeadersBeWritten(Type type)
         {
             // Headers appear only when the type has two or more settable public properties. A type
             // with one settable property, or a string, gets no header row.
-            if (T.GetProperties().Where(p => p.GetSetMethod() != null).Count() > 1)
+            if (type.GetProperties().Where(p => p.GetSetMethod() != null).Count() > 1)
             {
                 return true;
             }

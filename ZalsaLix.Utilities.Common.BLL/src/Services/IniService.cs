@@ -142,11 +142,11 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             return defaultValue;
         }
 
-        public void Write(string path, string key, string Value, string section = "General")
+        public void Write(string path, string key, string value, string section = "General")
         {
             // The value is written to the log in full.
-            _log.Write("Ini Write (" + path + "): " + section + "->" + key + ": " + Value);
-            WritePrivateProfileString(section, key, Value, path);
+            _log.Write("Ini Write (" + path + "): " + section + "->" + key + ": " + value);
+            WritePrivateProfileString(section, key, value, path);
         }
 
         public void DeleteKey(string path, string key, string section = "General")

@@ -249,43 +249,43 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
         private string GetAddinFilePath()
         {
             _log.WriteMethod();
-            string testPath = Environment.GetEnvironmentVariable("ProgramData") +
+            string exePath = Environment.GetEnvironmentVariable("ProgramData") +
                               @"\Abacus\Abacus Outlook Addin\AbacusMO.exe";
 
-            string testPath2 = Environment.GetEnvironmentVariable("ProgramData") +
+            string dllPath = Environment.GetEnvironmentVariable("ProgramData") +
                                @"\Abacus\Abacus Outlook Addin\AbacusMO.dll";
 
-            string testPath3 = Environment.SystemDirectory + @"\AbacusMO.dll";
+            string systemDirectoryPath = Environment.SystemDirectory + @"\AbacusMO.dll";
 
             // Try the DLL version at the same install path.
-            if (_ioExtensions.FileExists(testPath2))
+            if (_ioExtensions.FileExists(dllPath))
             {
                 IsAddinDllVersion = true;
-                _log.Write("Add-in install appears to be a DLL install. Version tested from: " + testPath2, LogLevel.Debug);
-                return testPath2;
+                _log.Write("Add-in install appears to be a DLL install. Version tested from: " + dllPath, LogLevel.Debug);
+                return dllPath;
             }
 
             // The installed add-in is the EXE version at the same install path.
-            if (_ioExtensions.FileExists(testPath))
+            if (_ioExtensions.FileExists(exePath))
             {
                 IsAddinDllVersion = false;
-                _log.Write("Add-in version tested from: " + testPath, LogLevel.Debug);
-                return testPath;
+                _log.Write("Add-in version tested from: " + exePath, LogLevel.Debug);
+                return exePath;
             }
 
             // Try in the current system directory (the OUTLOOK.EXE would have to have been running).
-            if (_ioExtensions.FileExists(testPath3))
+            if (_ioExtensions.FileExists(systemDirectoryPath))
             {
                 // A copy found in the system directory is always treated as the EXE variant, even
                 // though the file name ends in .dll.
                 IsAddinDllVersion = false;
-                _log.Write("Add-in version tested from: " + testPath3, LogLevel.Debug);
-                return testPath3;
+                _log.Write("Add-in version tested from: " + systemDirectoryPath, LogLevel.Debug);
+                return systemDirectoryPath;
             }
 
             // The file doesn't seem to exist, probably isn't installed or can't be found.
             throw new FileNotFoundException(
-                "AbacusMO.exe and AbacusMO.dll not found. Abacus Outlook Add-in does not appear to be installed, or an unsupported version is installed. Paths checked: " + testPath + ", " + testPath2 + ", " + testPath3);
+                "AbacusMO.exe and AbacusMO.dll not found. Abacus Outlook Add-in does not appear to be installed, or an unsupported version is installed. Paths checked: " + exePath + ", " + dllPath + ", " + systemDirectoryPath);
         }
 
         /// <summary>
@@ -485,31 +485,31 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             // ReadAsInt is expected to give 0 when the value is missing, so a zero from either key
             // is treated as not installed. The v4R key is checked first, and v4M is consulted only
             // when v4R is zero.
-            var vstoKey2 = _registry.ReadAsInt(vstoPath + @"\v4R", "VSTORFeature_CLR40");
+            var vstoRuntimeFeature = _registry.ReadAsInt(vstoPath + @"\v4R", "VSTORFeature_CLR40");
             
             // See whether Office installed it.
-            if (vstoKey2 == 0)
+            if (vstoRuntimeFeature == 0)
             {
-                var vstoKey = _registry.ReadAsInt(vstoPath + @"\v4M", "VSTOMFeature_CLR40");
-                if (vstoKey == 0)
+                var vstoOfficeFeature = _registry.ReadAsInt(vstoPath + @"\v4M", "VSTOMFeature_CLR40");
+                if (vstoOfficeFeature == 0)
                 {
                     _log.Write(
                         "Visual Studio 2010 Tools for Office is either not installed, or the .NET 4.5 extensions are not installed.",
                         LogLevel.Warning);
-                    VstoInstalled = (false);
+                    VstoInstalled = false;
                 }
                 else
                 {
                     _log.Write(
                         "Visual Studio Tools for Office .NET 4.5 extensions appear to have been installed by Office.");
-                    VstoInstalled = (true);
+                    VstoInstalled = true;
                 }
             }
             else
             {
                 _log.Write(
                     "Visual Studio Tools for Office .NET 4.5 extensions appear to have been installed by the runtime installer.");
-                VstoInstalled = (true);
+                VstoInstalled = true;
             }
             
             // Return whether installed.

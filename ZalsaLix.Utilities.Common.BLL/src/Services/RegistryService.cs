@@ -544,35 +544,35 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             _log.WriteMethod();
             var tokenhandle = IntPtr.Zero;
 
-            var adjPriv = default(TOKEN_PRIVILEGES);
+            var restorePrivileges = default(TOKEN_PRIVILEGES);
 
-            var currTkPriv = default(TOKEN_PRIVILEGES);
-            var luid = default(LUID);
-            var backluid = default(LUID);
+            var backupPrivileges = default(TOKEN_PRIVILEGES);
+            var restoreLuid = default(LUID);
+            var backupLuid = default(LUID);
 
             // Each TOKEN_PRIVILEGES structure carries exactly one privilege, so restore and backup
             // are enabled by two separate calls.
             const int SpLen = 1;
 
-            var ret = LookupPrivilegeValue(null, SE_RESTORE_NAME, ref luid);
+            var ret = LookupPrivilegeValue(null, SE_RESTORE_NAME, ref restoreLuid);
             if (ret == 0)
             {
                 throw new System.ComponentModel.Win32Exception("Error occurred running LookupPrivilegeValue for SE_RESTORE_NAME.");
             }
 
-            adjPriv.PrivilegeCount = SpLen;
-            adjPriv.Attributes = SE_PRIVILEGE_ENABLED;
-            adjPriv.Luid = luid;
+            restorePrivileges.PrivilegeCount = SpLen;
+            restorePrivileges.Attributes = SE_PRIVILEGE_ENABLED;
+            restorePrivileges.Luid = restoreLuid;
 
-            ret = LookupPrivilegeValue(null, SE_BACKUP_NAME, ref backluid);
+            ret = LookupPrivilegeValue(null, SE_BACKUP_NAME, ref backupLuid);
             if (ret == 0)
             {
                 throw new System.ComponentModel.Win32Exception("Error occurred running LookupPrivilegeValue for SE_BACKUP_NAME.");
             }
 
-            currTkPriv.PrivilegeCount = SpLen;
-            currTkPriv.Attributes = SE_PRIVILEGE_ENABLED;
-            currTkPriv.Luid = backluid;
+            backupPrivileges.PrivilegeCount = SpLen;
+            backupPrivileges.Attributes = SE_PRIVILEGE_ENABLED;
+            backupPrivileges.Luid = backupLuid;
 
             ret = OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref tokenhandle);
 
@@ -585,13 +585,13 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             {
                 // AdjustTokenPrivileges can return nonzero even when it did not assign every
                 // privilege, so a zero result is the only failure caught here.
-                ret = AdjustTokenPrivileges(tokenhandle, 0, ref adjPriv, 1024, 0, 0);
+                ret = AdjustTokenPrivileges(tokenhandle, 0, ref restorePrivileges, 1024, 0, 0);
                 if (ret == 0)
                 {
                     throw new System.ComponentModel.Win32Exception("Error occurred running AdjustTokenPrivileges for registry restore.");
                 }
 
-                ret = AdjustTokenPrivileges(tokenhandle, 0, ref currTkPriv, 1024, 0, 0);
+                ret = AdjustTokenPrivileges(tokenhandle, 0, ref backupPrivileges, 1024, 0, 0);
                 if (ret == 0)
                 {
                     throw new System.ComponentModel.Win32Exception("Error occurred running AdjustTokenPrivileges for registry backup.");

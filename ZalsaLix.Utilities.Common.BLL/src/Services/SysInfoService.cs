@@ -247,7 +247,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             var winEight = new Version("6.2");
             var winEightPointOne = new Version("6.3");
             var extendedCutoffFor2008 = new DateTime(2020, 1, 14);
-            var errLogPerfix = "Windows version detected is unsupported because: ";
+            var errLogPrefix = "Windows version detected is unsupported because: ";
 
             // Before the cutoff date, 6.0.6002 (Server 2008 SP2) through anything below 6.2 is
             // allowed, with an end-of-life warning. From the cutoff on, anything below 6.3 (8.1)
@@ -258,7 +258,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 if ((WindowsVersion.CompareTo(sp1) < 0 && (WindowsVersion.CompareTo(within90DaysOfSupportLossDay) < 0 ||
                                                            !WindowsEdition.Contains("Server 2008"))))
                 {
-                    _log.Write(errLogPerfix + "Windows version is earlier than Windows 7 Service Pack 1 or Windows Server 2008", LogLevel.Warn);
+                    _log.Write(errLogPrefix + "Windows version is earlier than Windows 7 Service Pack 1 or Windows Server 2008", LogLevel.Warn);
                     WindowsSupported = false;
                 }
                 else if (WindowsVersion.CompareTo(within90DaysOfSupportLossDay) >= 0 &&
@@ -270,7 +270,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
                 }
                 else if (WindowsVersion.CompareTo(winEight) > 0 && WindowsVersion.CompareTo(winEightPointOne) < 0)
                 {
-                    _log.Write(errLogPerfix + "Windows version is Windows 8. Windows must be upgraded to Windows 8.1 to be supported.", LogLevel.Warn);
+                    _log.Write(errLogPrefix + "Windows version is Windows 8. Windows must be upgraded to Windows 8.1 to be supported.", LogLevel.Warn);
                     WindowsSupported = false;
                 }
                 else
@@ -283,7 +283,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
             {
                 if (WindowsVersion.CompareTo(winEightPointOne) < 0)
                 {
-                    _log.Write(errLogPerfix + "Windows version is earlier than Windows 8.1.", LogLevel.Warn);
+                    _log.Write(errLogPrefix + "Windows version is earlier than Windows 8.1.", LogLevel.Warn);
                     WindowsSupported = false;
                 }
                 else

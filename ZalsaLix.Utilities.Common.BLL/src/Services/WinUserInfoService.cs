@@ -79,8 +79,8 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 		/// </summary>
 		public virtual string[] GetUsername(string sid)
 		{
-			var translatedSID = new SecurityIdentifier(sid);
-			return translatedSID.Translate(typeof(NTAccount)).Value.Split(new[] { '\\' });
+			var securityIdentifier = new SecurityIdentifier(sid);
+			return securityIdentifier.Translate(typeof(NTAccount)).Value.Split(new[] { '\\' });
 		}
 
 		/// <summary>
@@ -370,7 +370,7 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 
 			_registry.BaseKey = Microsoft.Win32.Registry.Users;
 			List<string> loadedUsers = new List<string>();
-			List<string> unloadedUsers = new List<string>();
+			List<string> failedUsers = new List<string>();
 
 			foreach (WindowsUser user in SelectedUsers)
 			{
@@ -385,13 +385,13 @@ namespace ZalsaLix.Utilities.Common.BLL.Services
 				catch (Exception ex)
 				{
 					_log.WriteException("An error occurred loading user profile for user: " + user.DomainAndUser + ". SID: " + user.SID + ", image path: " + user.ImagePath, ex);
-					unloadedUsers.Add(user.Username);
+					failedUsers.Add(user.Username);
 				}
 			}
 
-			if (unloadedUsers.Count > 0)
+			if (failedUsers.Count > 0)
 			{
-				throw new OperationFailedException("The following users could not be loaded into the registry: " + String.Join(", ", unloadedUsers));
+				throw new OperationFailedException("The following users could not be loaded into the registry: " + String.Join(", ", failedUsers));
 			}
 
 			return loadedUsers;
