@@ -178,16 +178,16 @@ namespace ZalsaLix.Utilities.DataAccess
                 // as a removed entry's slot is reused by the next one added.
                 if (Connections.Count > 0)
                 {
-                    bool keepTrying = false;
+                    bool numberAssigned = false;
 
-                    while (!keepTrying)
+                    while (!numberAssigned)
                     {
                         try
                         {
                             // Retries until the read succeeds, with a 100 ms pause between tries;
                             // the loop has no upper limit.
                             ConnectionNum = Connections.Keys.Max() + 1;
-                            keepTrying = true;
+                            numberAssigned = true;
                         }
                         catch (Exception e)
                         {
@@ -431,13 +431,13 @@ namespace ZalsaLix.Utilities.DataAccess
         /// <param name="sqlStatement">The SQL statement to use when setting up the command object.</param>
         public void CreateCommand(string sqlStatement)
         {
-            bool keepTrying = false;
+            bool commandCreated = false;
 
             // Holds the shared lock while the shared command map changes, so it cannot run at the
             // same time as OpenConnection.
             lock (_connectLock)
             {
-                while (!keepTrying)
+                while (!commandCreated)
                 {
                     try
                     {
@@ -450,7 +450,7 @@ namespace ZalsaLix.Utilities.DataAccess
                             Commands[ConnectionNum] = new AdsCommand(sqlStatement, Connection);
                         }
 
-                        keepTrying = true;
+                        commandCreated = true;
                     }
                     catch (Exception e)
                     {
@@ -754,7 +754,7 @@ namespace ZalsaLix.Utilities.DataAccess
                 throw new AdsException();
             }
 
-            return (int)decimals;
+            return decimals;
         }
     }
 }
