@@ -236,7 +236,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Base
             // of NaN.
             if (tableRecordCount > 0)
             {
-                percentInvalidString = ((double)invalidCount / (double)tableRecordCount).ToString("P");
+                percentInvalidString = ((double)invalidCount / tableRecordCount).ToString("P");
             }
 
             // show results

@@ -347,14 +347,14 @@ namespace ZalsaLix.Utilities.Legacy.BLL.BusinessObjects
             }
             catch (Exception e)
             {
-                string exceptionMessage2 = "An error occurred updating the Abacus shortcut located at: "  + 
+                string exceptionMessage = "An error occurred updating the Abacus shortcut located at: "  + 
                                          shortcut.FullName + " with the paths below." + Environment.NewLine +
                                          "NewTarget Path: " + newTargetPath + Environment.NewLine +
                                          "New Start In Path: " + newStartInPath;
 
                 // Both new paths are included in the message. They are null if the failure
                 // happened before they were built.
-                throw new OperationFailedException(exceptionMessage2, e);
+                throw new OperationFailedException(exceptionMessage, e);
             }
         }
 

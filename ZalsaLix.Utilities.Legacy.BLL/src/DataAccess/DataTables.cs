@@ -82,11 +82,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
                 // previous value, which is null after a clear.
                 Names = _connection.GetDataTable(commandText);
             }
-            catch (AdsException dataAccessException)
+            catch (AdsException adsException)
             {
                 // Wraps the provider exception and passes on its error number, so callers only
                 // need to handle DataAccessException.
-                throw new DataAccessException("An error occurred obtaining the list of names from the database.", dataAccessException, dataAccessException.Number);
+                throw new DataAccessException("An error occurred obtaining the list of names from the database.", adsException, adsException.Number);
             }
         }
 
@@ -108,9 +108,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
                 Matters = _connection.GetDataTable(commandText);
             }
-            catch (AdsException dataAccessException)
+            catch (AdsException adsException)
             {
-                throw new DataAccessException("An error occurred obtaining the list of matters from law3 and Matters.", dataAccessException, dataAccessException.Number);
+                throw new DataAccessException("An error occurred obtaining the list of matters from law3 and Matters.", adsException, adsException.Number);
             }
         }
 
@@ -128,9 +128,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
                 Xref = _connection.GetDataTable(commandText);
             }
-            catch (AdsException dataAccessException)
+            catch (AdsException adsException)
             {
-                throw new DataAccessException("An error occurred obtaining the list of names from the database.", dataAccessException, dataAccessException.Number);
+                throw new DataAccessException("An error occurred obtaining the list of names from the database.", adsException, adsException.Number);
             }
         }
 
@@ -152,9 +152,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
                 LawCodes = _connection.GetDataTable(commandText);
             }
-            catch (AdsException dataAccessException)
+            catch (AdsException adsException)
             {
-                throw new DataAccessException("An error occurred obtaining codes from lawcodes.", dataAccessException, dataAccessException.Number);
+                throw new DataAccessException("An error occurred obtaining codes from lawcodes.", adsException, adsException.Number);
             }
         }
 
@@ -172,9 +172,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
                 LawUsers = _connection.GetDataTable(commandText);
             }
-            catch (AdsException dataAccessException)
+            catch (AdsException adsException)
             {
-                throw new DataAccessException("An error occurred obtaining the list of users from lawusers.", dataAccessException, dataAccessException.Number);
+                throw new DataAccessException("An error occurred obtaining the list of users from lawusers.", adsException, adsException.Number);
             }
         }
 
@@ -193,9 +193,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.DataAccess
 
                 ChartOfAccounts = _connection.GetDataTable(commandText);
             }
-            catch (AdsException dataAccessException)
+            catch (AdsException adsException)
             {
-                throw new DataAccessException("An error occurred obtaining the accounts list from Chart of Accounts.", dataAccessException, dataAccessException.Number);
+                throw new DataAccessException("An error occurred obtaining the accounts list from Chart of Accounts.", adsException, adsException.Number);
             }
         }
     }

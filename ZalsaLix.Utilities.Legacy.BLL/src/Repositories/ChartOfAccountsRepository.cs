@@ -34,14 +34,14 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Repositories
             _log.WriteMethod();
             // Loads the accounts table only on first use; later calls reuse the cached table.
             if (_tables.ChartOfAccounts == null) _tables.GetAccountsTable();
-            IEnumerable<DataRow> paperAccounts = _tables.ChartOfAccounts.AsEnumerable();
+            IEnumerable<DataRow> accounts = _tables.ChartOfAccounts.AsEnumerable();
             // With trustOnly set, keeps only rows whose SubAccountType is exactly "TB", and the
             // comparison is case-sensitive.
-            if (trustOnly) paperAccounts = paperAccounts.Where(c => string.Equals(c.Field<string>("SubAccountType"), "TB"));
+            if (trustOnly) accounts = accounts.Where(c => string.Equals(c.Field<string>("SubAccountType"), "TB"));
             // DistinctBy keeps the first row for each account number, so ToDictionary cannot throw
             // on a repeated key. The SortedDictionary orders numbers as strings, so "10" sorts
             // before "9".
-            return new SortedDictionary<string, string>(paperAccounts.DistinctBy(c => c.Field<string>("Account Number")).ToDictionary(c => c.Field<string>("Account Number"), c => c.Field<string>("Description")));
+            return new SortedDictionary<string, string>(accounts.DistinctBy(c => c.Field<string>("Account Number")).ToDictionary(c => c.Field<string>("Account Number"), c => c.Field<string>("Description")));
         }
 
 

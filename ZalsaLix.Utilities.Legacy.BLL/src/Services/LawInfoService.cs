@@ -337,31 +337,31 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
 
                 if (_sysInfo.IsApc == true)
                 {
-                    string drivPath = null;
+                    string drivePath = null;
 
                     // This strips the drive letter and colon, or the leading double backslash of a
                     // UNC path, keeping everything from the first separator onward.
                     if ((Globals.AbacusRoot.IndexOf(":") == 1) || (Globals.AbacusRoot.IndexOf(@"\\") == 0))
                     {
-                        drivPath = Globals.AbacusRoot.Substring(2);
+                        drivePath = Globals.AbacusRoot.Substring(2);
                     }
 
                     // For a UNC path, the server name remains after the strip. Cutting at the next
                     // backslash keeps only the share and the folder below it.
-                    if ((drivPath.IndexOf(@"\") > 0))
+                    if ((drivePath.IndexOf(@"\") > 0))
                     {
-                        drivPath = drivPath.Substring(drivPath.IndexOf(@"\"));
+                        drivePath = drivePath.Substring(drivePath.IndexOf(@"\"));
                     }
 
                     // An administrative share such as C$ leaves its share name in front of the
                     // '$'. Everything up to and including the '$' is dropped so that only the
                     // folder path is re-rooted on X:.
-                    if (drivPath.Contains("$"))
-                        drivPath = drivPath.Substring(drivPath.IndexOf("$") + 1);
+                    if (drivePath.Contains("$"))
+                        drivePath = drivePath.Substring(drivePath.IndexOf("$") + 1);
 
                     // On an APC machine the docs root is always mapped to the X: drive, whatever
                     // drive or server the version path was on.
-                    AbacusDocsRoot = "X:" + drivPath;
+                    AbacusDocsRoot = "X:" + drivePath;
 
                 }
                 else
@@ -536,11 +536,11 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                 throw new InvalidOperationException("Version path must be provided prior to obtaining the list of data folders.");
 
 
-            string[] routes = _fileSystem.Directory.GetDirectories(_settings.VersionPath);
+            string[] directories = _fileSystem.Directory.GetDirectories(_settings.VersionPath);
 
             var folders = new List<string>();
 
-            foreach (string path in routes)
+            foreach (string path in directories)
             {
                 if (_fileSystem.File.Exists(path + "\\abacus.add"))
                 {
@@ -614,8 +614,6 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
 
             _log.WriteMethod();
 
-            string path = null;
-
             // Up to four MRU entries, keyed 1 to 4, are tried in order. The first one whose
             // layouts subfolder exists wins.
             for (int i = 1; i <= 4; i++)
@@ -638,7 +636,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
 
             }
 
-            return path;
+            return null;
             
         }
 
@@ -816,8 +814,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
             {
                 try
                 {
-                    var value1 = ValidateVersionPath(_settings.VersionPath);
-                    _settings.VersionPath = value1;
+                    _settings.VersionPath = ValidateVersionPath(_settings.VersionPath);
                 }
                 catch (ValidationException ex)
                 {
@@ -865,8 +862,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                     // Programs path validation sets AbacusVersionSupported. The data folder was
                     // validated first, so DataAccessSupported is settled by whichever of the two
                     // calls finishes last.
-                    var value2 = ValidateProgramsPath(_settings.ProgramsPath);
-                    _settings.ProgramsPath = value2;
+                    _settings.ProgramsPath = ValidateProgramsPath(_settings.ProgramsPath);
                 }
                 catch (ValidationException ex)
                 {

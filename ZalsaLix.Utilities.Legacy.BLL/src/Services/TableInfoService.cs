@@ -215,7 +215,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.Services
                 {
                     // RespectFilters means the count follows any filters the provider applies,
                     // which may differ from the physical row count.
-                    recordCount = reader.GetRecordCount((AdsExtendedReader.FilterOption.RespectFilters));
+                    recordCount = reader.GetRecordCount(AdsExtendedReader.FilterOption.RespectFilters);
                 }
                 _log.Write("Record count found from " + tableName + ": " + recordCount);
                 return recordCount;

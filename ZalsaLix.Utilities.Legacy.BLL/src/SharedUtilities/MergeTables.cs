@@ -273,7 +273,6 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
         public void CheckIfMismatchedFieldTypes()
         {
             _log.WriteMethod();
-            var currentFileName = Path.GetFileNameWithoutExtension(CurrentTable);
             // This reuses a comparison already run by CheckIfMismatchedFields for the same tables.
             // It compares again when no master fields are cached or the tables have changed.
             if (_tableComparison.FieldsInMaster == null || _tableComparison.FieldsInMaster.Count == 0
@@ -282,8 +281,6 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
             {
                 _tableComparison.CompareStructures(CurrentTable, MergeTable);
             }
-
-            var mergeFields = _tableComparison.FieldsInMaster.Except(_tableComparison.FieldsNotInSecondary).ToList();
 
             if (_tableComparison.FieldsDifferentType.Count > 0)
             {

@@ -161,14 +161,14 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 _dataDictionary.GetTableNames();
             }
 
-            string typedTablePath;
+            string memoPath;
             if(_dataDictionary.TableInDatabase(TableToRepair, true, true))
             {
                 TableName = Path.GetFileNameWithoutExtension(TableToRepair);
                 TableFullPath = TableToRepair;
                 // The memo path comes from replacing the last character of the table path with
                 // "m", which assumes a three-letter extension such as .adt turning into .adm.
-                typedTablePath = TableToRepair.Substring(0, TableToRepair.Length - 1) + "m";
+                memoPath = TableToRepair.Substring(0, TableToRepair.Length - 1) + "m";
 
                 // A file path that exists on disk but has no matching dictionary entry is treated
                 // as a free-standing table. It can be repaired but not replaced.
@@ -186,7 +186,7 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
             {
                 TableName = TableToRepair;
                 TableFullPath = _tableInfo.GetTableFullPath(TableToRepair);
-                typedTablePath = TableFullPath.Substring(0, TableFullPath.Length - 1) + "m";
+                memoPath = TableFullPath.Substring(0, TableFullPath.Length - 1) + "m";
             }
             else
             {
@@ -199,9 +199,9 @@ namespace ZalsaLix.Utilities.Legacy.BLL.SharedUtilities
                 throw new InvalidOperationException($"Table Repair/Replace cannot be performed on {TableName} because it is a free table by design.");
             }
 
-            if (_fileSystem.File.Exists(typedTablePath))
+            if (_fileSystem.File.Exists(memoPath))
             {
-                TableMemoPath = typedTablePath;
+                TableMemoPath = memoPath;
 
                 if (ReplaceTable && !string.IsNullOrWhiteSpace(ReplacementTable))
                 {
