@@ -26,12 +26,12 @@ namespace ZalsaLix.Utilities.Legacy.Models
 
         public override Boolean Equals(Object other)
         {
-            LawName temp = other as LawName;
+            LawName otherName = other as LawName;
             // The cast keeps this null check from calling the overloaded == and recursing.
-            if ((object)temp != null)
+            if ((object)otherName != null)
             {
                 // U_ID is not compared, so records differing only in user identifier are equal.
-                return (Label1 == temp.Label1) && (ID == temp.ID) && (Class == temp.Class) && (Attorney == temp.Attorney);
+                return (Label1 == otherName.Label1) && (ID == otherName.ID) && (Class == otherName.Class) && (Attorney == otherName.Attorney);
             }
 
             else
