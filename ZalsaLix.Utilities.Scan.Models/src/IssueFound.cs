@@ -25,7 +25,7 @@ namespace ZalsaLix.Utilities.Scan.Models
         private string _resultsHeader;
         private IEnumerable<object> _results;
         private string _secondaryResultsHeader;
-        private IEnumerable<object> _secondarySecondaryResults;
+        private IEnumerable<object> _secondaryResults;
         private bool _showTableViewer = false;
 
         /// <summary>
@@ -122,8 +122,8 @@ namespace ZalsaLix.Utilities.Scan.Models
         }
         public IEnumerable<object> SecondaryResults
         {
-            get => _secondarySecondaryResults;
-            set => SetProperty(ref _secondarySecondaryResults, value);
+            get => _secondaryResults;
+            set => SetProperty(ref _secondaryResults, value);
         }
         public bool ShowTableViewer
         {
